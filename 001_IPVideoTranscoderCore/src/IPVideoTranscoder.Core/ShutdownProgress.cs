@@ -1,0 +1,3 @@
+namespace IPVideoTranscoder.Core;
+
+public readonly record struct ShutdownProgress(int Completed, int Total, string Message);

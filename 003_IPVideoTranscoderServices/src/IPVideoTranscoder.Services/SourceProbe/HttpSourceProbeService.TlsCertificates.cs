@@ -1,0 +1,3 @@
+namespace IPVideoTranscoder.Services;
+
+internal enum SourceInputFailureKind { Tls, Dns, Http, Timeline }

@@ -1,0 +1,3 @@
+namespace IPVideoTranscoder.Models;
+
+public sealed record LogEntry(DateTimeOffset Timestamp, string Level, string Message);
