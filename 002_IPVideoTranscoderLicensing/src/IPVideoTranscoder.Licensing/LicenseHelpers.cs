@@ -77,7 +77,7 @@ public sealed partial class LicenseService : IPVideoTranscoder.Core.ILicenseServ
                 $"{store.InstallationId}|{Convert.ToBase64String(publicKey)}|{DeviceFingerprint()}");
 
             var digest = SHA256.HashData(material);
-            var hex = Convert.ToHexString(digest).AsSpan(0, 32);
+            var hex = Convert.ToHexString(digest).Substring(0, 32);
 
             var result =
                 $"IPT-{hex[..8]}-{hex[8..16]}-{hex[16..24]}-{hex[24..32]}";
@@ -195,7 +195,7 @@ public sealed partial class LicenseService : IPVideoTranscoder.Core.ILicenseServ
 
             var days = (int)Math.Max(0, (store.Entitlement.Claims.OfflineUntil - now).TotalHours / 24);
             return new IPVideoTranscoder.Models.LicenseStatus(
-                store.Entitlement.Claims.Plan == "trial" ? IPVideoTranscoder.Models.LicenseState.GracePeriod : IPVideoTranscoder.Models.LicenseState.Licensed,
+                store.Entitlement.Claims.Plan == "trial" ? IPVideoTranscoder.Models.LicenseState.Trial : IPVideoTranscoder.Models.LicenseState.Licensed,
                 days,
                 $"{PlanName(store.Entitlement.Claims.Plan)} active",
                 store.Entitlement.Claims.LicenseExpiresAt,
@@ -359,7 +359,7 @@ public sealed partial class LicenseService : IPVideoTranscoder.Core.ILicenseServ
     }
 
     public static bool IsTransientFailure(HttpStatusCode? statusCode) =>
-        statusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests ||
+        statusCode is HttpStatusCode.RequestTimeout or (HttpStatusCode)429 ||
         statusCode is >= HttpStatusCode.InternalServerError;
 
     private async Task<T> PostAsync<T>(string path, object payload, CancellationToken cancellationToken)
@@ -427,7 +427,7 @@ public sealed partial class LicenseService : IPVideoTranscoder.Core.ILicenseServ
     private sealed class ApiErrorEnvelope { public ApiError? Error { get; set; } }
     private sealed class ApiError { public string Message { get; set; } = ""; }
     private static IPVideoTranscoder.Models.LicenseStatus ExpiredStatus(LicenseStore store) =>
-        new(IPVideoTranscoder.Models.LicenseState.Expired, 0, "License unavailable or expired",
+        new(IPVideoTranscoder.Models.LicenseState.TrialExpired, 0, "License unavailable or expired",
             store.Entitlement?.Claims.LicenseExpiresAt, store.Entitlement?.Claims.OfflineUntil,
             store.Entitlement?.Claims.Plan ?? "", MaskKey(store.LicenseKey));
 
@@ -503,11 +503,11 @@ public sealed partial class LicenseService : IPVideoTranscoder.Core.ILicenseServ
         return Convert.FromBase64String(padded);
     }
 
-    [GeneratedRegex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", RegexOptions.CultureInvariant)] private static partial Regex EmailRegex();
-    [GeneratedRegex(@"^[A-Z]{2}$", RegexOptions.CultureInvariant)] private static partial Regex IsoCountryRegex();
-    [GeneratedRegex(@"^\+\d{1,7}$", RegexOptions.CultureInvariant)] private static partial Regex DialCodeRegex();
-    [GeneratedRegex(@"^\d{6}$", RegexOptions.CultureInvariant)] private static partial Regex OtpRegex();
-    [GeneratedRegex(@"^[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}$", RegexOptions.CultureInvariant)] private static partial Regex LicenseKeyRegex();
+    private static readonly Regex EmailRegexInstance = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", RegexOptions.CultureInvariant); private static Regex EmailRegex() => EmailRegexInstance;
+    private static readonly Regex IsoCountryRegexInstance = new(@"^[A-Z]{2}$", RegexOptions.CultureInvariant); private static Regex IsoCountryRegex() => IsoCountryRegexInstance;
+    private static readonly Regex DialCodeRegexInstance = new(@"^\+\d{1,7}$", RegexOptions.CultureInvariant); private static Regex DialCodeRegex() => DialCodeRegexInstance;
+    private static readonly Regex OtpRegexInstance = new(@"^\d{6}$", RegexOptions.CultureInvariant); private static Regex OtpRegex() => OtpRegexInstance;
+    private static readonly Regex LicenseKeyRegexInstance = new(@"^[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}$", RegexOptions.CultureInvariant); private static Regex LicenseKeyRegex() => LicenseKeyRegexInstance;
 }
 
 public sealed class SignedEntitlement { public string Algorithm { get; set; } = ""; [JsonPropertyName("key_id")] public string KeyId { get; set; } = ""; public string Payload { get; set; } = ""; public string Signature { get; set; } = ""; [JsonIgnore] public EntitlementClaims Claims { get; set; } = new(); }

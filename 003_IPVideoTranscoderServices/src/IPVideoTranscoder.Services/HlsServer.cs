@@ -12,17 +12,6 @@ using IPVideoTranscoder.Core;
 namespace IPVideoTranscoder.Services;
 
 /// <summary>
-/// Signals that HLS prefetch is not supported.
-/// </summary>
-internal sealed class HlsPrefetchUnsupportedException : IOException
-{
-    public HlsPrefetchUnsupportedException(string reason)
-        : base(reason)
-    {
-    }
-}
-
-/// <summary>
 /// Minimal embedded HTTP/1.1 file server for the generated HLS package.
 /// </summary>
 public sealed class HlsServer : IAsyncDisposable
@@ -131,7 +120,7 @@ public sealed class HlsServer : IAsyncDisposable
         // `using` so the socket is disposed no matter how the request ends.
         using var _client = client;
         client.NoDelay = true;
-        await using var stream = client.GetStream();
+        using var stream = client.GetStream();
 
         using var reader = new StreamReader(stream, Encoding.ASCII, false, 4096, leaveOpen: true);
         using var headersTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -201,7 +190,7 @@ public sealed class HlsServer : IAsyncDisposable
             return;
         }
 
-        await using var file = new FileStream(filePath, FileMode.Open,
+        using var file = new FileStream(filePath, FileMode.Open,
             FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete,
             65_536, FileOptions.Asynchronous);
         await file.CopyToAsync(stream, cancellationToken);

@@ -19,7 +19,7 @@ public sealed class SettingsService:ISettingsService
  public async Task LoadAsync(CancellationToken cancellationToken=default){await _gate.WaitAsync(cancellationToken);try
  {
   if(!File.Exists(_path)){var faultColdStart=new AppSettings{Theme="Light",ThemeRevision=RequiredThemeRevision};await PersistAsync(faultColdStart,cancellationToken);Current=faultColdStart;return;}
-  await using var stream=File.OpenRead(_path); var loaded=await JsonSerializer.DeserializeAsync<AppSettings>(stream,Options,cancellationToken)??new();
+  using var stream=File.OpenRead(_path); var loaded=await JsonSerializer.DeserializeAsync<AppSettings>(stream,Options,cancellationToken)??new();
   if(loaded.ThemeRevision<RequiredThemeRevision||string.IsNullOrWhiteSpace(loaded.Theme)){loaded.Theme="Light";loaded.ThemeRevision=RequiredThemeRevision;await PersistAsync(loaded,cancellationToken);}
   Current=loaded;
  }finally{_gate.Release();}
@@ -28,7 +28,7 @@ public sealed class SettingsService:ISettingsService
  async Task PersistAsync(AppSettings settings,CancellationToken cancellationToken){var temp=_path+".tmp"; try{await File.WriteAllTextAsync(temp,JsonSerializer.Serialize(settings,Options),cancellationToken); if(File.Exists(_path))File.Copy(_path,_path+".bak",true); File.Move(temp,_path,true);}finally{if(File.Exists(temp))File.Delete(temp);}}
 }
 
-public enum SourceInputFailureKind{None,Dns,Tls,Http}
+public enum SourceInputFailureKind{None,Dns,Tls,Http,Timeline}
 internal sealed class SourceInputException:IOException
 {
  public SourceInputException(SourceInputFailureKind kind,string message):base(message)=>Kind=kind;

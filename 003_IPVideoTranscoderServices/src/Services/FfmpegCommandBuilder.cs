@@ -45,13 +45,13 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  {
   if(muxrateOverrideKbps is int rawRate&&
      (rawRate<500||rawRate>200000))throw new ArgumentOutOfRangeException(nameof(muxrateOverrideKbps));
-  var video=EffectiveVideo(c);var audio=EffectiveAudio(c);bool copy=video.Enabled&&video.Codec==VideoCodec.Passthrough;
+  var video=EffectiveVideo(c);var audio=EffectiveAudio(c);bool copy=video.Enabled&&video.Codec==VideoCodec.PassThrough;
   var hw=encoderOverride??ResolveEffectiveHardware(c.Video.HardwareAcceleration,hardware);var sb=new StringBuilder("-hide_banner -loglevel repeat+warning -nostats -progress pipe:1 -nostdin -y -stats_period 1 ");
   // discardcorrupt drops damaged access units at the source instead of
   // propagating "h264 concealing errors" through the entire decode chain.
   sb.Append("-fflags +genpts+discardcorrupt ");
   // GPU decode (D3D11VA) for this acceleration mode; not for copied video or MPEG-2 encodes.
-  if(!copy&&video.Enabled&&video.Codec!=VideoCodec.Mpeg2&&hw==HardwareAcceleration.BrowserWebCodecs)sb.Append("-hwaccel d3d11va ");
+  if(!copy&&video.Enabled&&video.Codec!=VideoCodec.Mpeg2&&hw==HardwareAcceleration.D3D11Va)sb.Append("-hwaccel d3d11va ");
   AppendInput(sb,c,copy,outputOverride!=null,inputOverride);
   // Map the first video and the first audio stream; drop subtitles and data.
   sb.Append("-map 0:v:0? -map 0:a:0? -sn -dn ");
@@ -63,8 +63,8 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    AppendAudio(sb,audio);
   } else {
    AppendVideo(sb,video,hw,
-    c.OutputType is OutputType.Rtmp or OutputType.RtspServer or OutputType.UdpMpegTs or OutputType.SrtMpegTs
-     or OutputType.RistMpegTs or OutputType.NdiOut or OutputType.WebRtc);
+    c.OutputType is OutputType.Rtmp or OutputType.Rtsp or OutputType.Udp or OutputType.Srt
+     or OutputType.Rist or OutputType.Ndi or OutputType.WebRtc);
    AppendAudio(sb,audio);
   }
   AppendOutput(sb,c,copy,outputOverride,muxrateOverrideKbps);
@@ -123,16 +123,16 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    sb.Append("-f libndi_newtek -i ").Append(Q(c.SourceUrl)).Append(' ');
    return;
   }
-  if(type==InputType.Dshow){
+  if(type==InputType.Webcam){
    sb.Append("-f dshow -i video=").Append(Q(c.SourceUrl)).Append(' ');
    return;
   }
-  if(type==InputType.Gdigrab){
+  if(type==InputType.ScreenCapture){
    sb.Append("-f gdigrab -framerate ").Append(c.Video.Fps).Append(" -i desktop ");
    return;
   }
   if(type is InputType.Rtsp or InputType.Rtmp or InputType.Srt or InputType.Http or
-     InputType.Hls or InputType.UdpTs){
+     InputType.Hls or InputType.Udp){
    if(type is InputType.Http or InputType.Hls)
    {
     // HTTP sources carry a read timeout and reconnect on network and 5xx errors.
@@ -143,7 +143,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
     if(IsHlsSource(c))
     {
      sb.Append("-http_persistent 0 -seg_max_retry 3 ");
-     if(c.OutputType is OutputType.UdpMpegTs or OutputType.SrtMpegTs or OutputType.Mpegts or OutputType.RistMpegTs)
+     if(c.OutputType is OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist)
      {
       sb.Append(inputOverride==null?"-live_start_index -2 ":"-live_start_index 0 ");
       // MPEG-TS CBR output reads at exactly 1x; otherwise catch-up recovery is allowed.
@@ -155,7 +155,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    }
    // A live RTMP source carries no open/read timeout.
    else if(type==InputType.Rtmp)sb.Append("-rtmp_buffer 6000 -thread_queue_size 1024 ");
-   else if(type is InputType.Rtsp or InputType.Srt or InputType.UdpTs)
+   else if(type is InputType.Rtsp or InputType.Srt or InputType.Udp)
    {
     sb.Append("-thread_queue_size 1024 ");
     if(type==InputType.Rtsp)sb.Append("-rw_timeout 15000000 ");
@@ -164,11 +164,11 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   var src=type==InputType.WebRtc? WebRtcGatewayUrl.ToRtsp(c.SourceUrl):
    InputTypeResolver.NormalizeSourceUrl(c.SourceUrl);
   src=inputOverride??src;
-  var file=!managedPacing&&type==InputType.TsFile;
-  var fileUdpPacing=file&&(IsUdpOutput(c)||c.OutputType is OutputType.SrtMpegTs or OutputType.RistMpegTs);
+  var file=!managedPacing&&type==InputType.LocalFile;
+  var fileUdpPacing=file&&(IsUdpOutput(c)||c.OutputType is OutputType.Srt or OutputType.Rist);
   if(fileUdpPacing)sb.Append("-readrate 1 ");
   file=!managedPacing&&type==InputType.Http&&
-   c.OutputType is OutputType.UdpMpegTs or OutputType.SrtMpegTs or OutputType.Mpegts or OutputType.RistMpegTs;
+   c.OutputType is OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist;
   if(file&&CalculateOutputMuxrateKbps(c)>0)sb.Append("-readrate 1 ");
   if(type==InputType.WebRtc)sb.Append("-rtsp_transport tcp -timeout 10000000 ");
   sb.Append("-i ").Append(Q(src)).Append(' ');
@@ -178,13 +178,13 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  {
   if(!v.Enabled){sb.Append("-vn ");return;}
   // MPEG-2 is always encoded on the CPU with mpeg2video.
-  if(v.Codec==VideoCodec.Mpeg2)hardware=HardwareAcceleration.Software;
+  if(v.Codec==VideoCodec.Mpeg2)hardware=HardwareAcceleration.None;
   string enc;
   switch(v.Codec)
   {
-   case VideoCodec.H264:enc=hardware switch{HardwareAcceleration.NvidiaCuda=>"h264_nvenc",HardwareAcceleration.IntelQsv=>"h264_qsv",HardwareAcceleration.Amd=>"h264_amf",_=>"libx264"};break;
-   case VideoCodec.H265:enc=hardware switch{HardwareAcceleration.NvidiaCuda=>"hevc_nvenc",HardwareAcceleration.IntelQsv=>"hevc_qsv",HardwareAcceleration.Amd=>"hevc_amf",_=>"libx265"};break;
-   case VideoCodec.Av1:enc=hardware switch{HardwareAcceleration.NvidiaCuda=>"av1_nvenc",HardwareAcceleration.IntelQsv=>"av1_qsv",HardwareAcceleration.Amd=>"av1_amf",_=>"libsvtav1"};break;
+   case VideoCodec.H264:enc=hardware switch{HardwareAcceleration.NvidiaNvenc=>"h264_nvenc",HardwareAcceleration.IntelQuickSync=>"h264_qsv",HardwareAcceleration.AmdAmf=>"h264_amf",_=>"libx264"};break;
+   case VideoCodec.H265:enc=hardware switch{HardwareAcceleration.NvidiaNvenc=>"hevc_nvenc",HardwareAcceleration.IntelQuickSync=>"hevc_qsv",HardwareAcceleration.AmdAmf=>"hevc_amf",_=>"libx265"};break;
+   case VideoCodec.Av1:enc=hardware switch{HardwareAcceleration.NvidiaNvenc=>"av1_nvenc",HardwareAcceleration.IntelQuickSync=>"av1_qsv",HardwareAcceleration.AmdAmf=>"av1_amf",_=>"libsvtav1"};break;
    case VideoCodec.Mpeg2:enc="mpeg2video";break;
    default:enc="libsvtav1";break;
   }
@@ -194,11 +194,11 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   // encoder-specific low-delay options.
   if(v.Codec is VideoCodec.H264 or VideoCodec.H265 or VideoCodec.Mpeg2)sb.Append("-bf 0");
   if(lowLatency)
-   if(hardware==HardwareAcceleration.IntelQsv)sb.Append(" -async_depth 1 -low_delay_brc 1");
-   else if(hardware==HardwareAcceleration.NvidiaCuda)
+   if(hardware==HardwareAcceleration.IntelQuickSync)sb.Append(" -async_depth 1 -low_delay_brc 1");
+   else if(hardware==HardwareAcceleration.NvidiaNvenc)
     sb.Append(" -tune ll -delay 0");
-   else if(hardware==HardwareAcceleration.Amd)sb.Append(" -usage lowlatency");
-   else if((hardware==HardwareAcceleration.Software||hardware==HardwareAcceleration.BrowserWebCodecs)
+   else if(hardware==HardwareAcceleration.AmdAmf)sb.Append(" -usage lowlatency");
+   else if((hardware==HardwareAcceleration.None||hardware==HardwareAcceleration.D3D11Va)
            &&v.Codec is VideoCodec.H264 or VideoCodec.H265)sb.Append(" -tune zerolatency");
   AppendPreset(sb,v.Preset,hardware,v.Codec);
   var profile=NormalizeProfile(v);
@@ -208,7 +208,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  private static void AppendAudio(StringBuilder sb,AudioOptions a)
  {
   if(!a.Enabled){sb.Append("-an ");return;}
-  if(a.Codec==AudioCodec.Passthrough){sb.Append("-c:a copy ");return;}
+  if(a.Codec==AudioCodec.PassThrough){sb.Append("-c:a copy ");return;}
   string c=a.Codec switch{AudioCodec.Aac=>"aac",AudioCodec.Mp3=>"libmp3lame",AudioCodec.Mp2=>"mp2",AudioCodec.Opus=>"libopus",_=>"aac"};
   var sampleRate=NormalizeAudioSampleRate(a.Codec,a.SampleRate);
   var bitrateKbps=NormalizeAudioBitrate(a.Codec,a.BitrateKbps);
@@ -234,7 +234,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   private static void AppendOutput(StringBuilder sb,TranscodeChannel c,bool passThrough,string outputOverride,
                                    int? muxrateOverrideKbps)
   {
-  string format=c.OutputType switch{OutputType.Rtmp=>"flv",OutputType.RtspServer=>"rtsp",OutputType.UdpMpegTs=>"mpegts",OutputType.SrtMpegTs=>"mpegts",OutputType.RistMpegTs=>"mpegts",OutputType.Hls=>"hls",OutputType.Mpegts=>"mpegts",OutputType.NdiOut=>"libndi_newtek",OutputType.WebRtc=>"rtsp",_=>"mp4"};
+  string format=c.OutputType switch{OutputType.Rtmp=>"flv",OutputType.Rtsp=>"rtsp",OutputType.Udp=>"mpegts",OutputType.Srt=>"mpegts",OutputType.Rist=>"mpegts",OutputType.Hls=>"hls",OutputType.MpegTs=>"mpegts",OutputType.Ndi=>"libndi_newtek",OutputType.WebRtc=>"rtsp",_=>"mp4"};
   if(c.OutputType==OutputType.Hls)
   {
    // HLS output with -hls_flags delete_segments+append_list for
@@ -242,14 +242,14 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    sb.Append("-hls_time 4 -hls_list_size 6 -hls_flags delete_segments+append_list ");
   }
   // RTSP and WebRTC gateway outputs are pushed over interleaved TCP.
-  if(c.OutputType==OutputType.RtspServer||c.OutputType==OutputType.WebRtc)sb.Append("-rtsp_transport tcp ");
+  if(c.OutputType==OutputType.Rtsp||c.OutputType==OutputType.WebRtc)sb.Append("-rtsp_transport tcp ");
   if(c.OutputType==OutputType.Mp4)
    // A file source gets a normal faststart MP4; live sources a fragmented one.
-   sb.Append(c.InputType==InputType.TsFile?
+   sb.Append(c.InputType==InputType.LocalFile?
              "-movflags +faststart ":"-movflags +frag_keyframe+empty_moov+default_base_moof ");
   // An explicit muxrate override replaces the calculated transport rate.
   int transportMuxrate=muxrateOverrideKbps??CalculateOutputMuxrateKbps(c);
-  if(c.OutputType is OutputType.UdpMpegTs or OutputType.SrtMpegTs or OutputType.Mpegts or OutputType.RistMpegTs)
+  if(c.OutputType is OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist)
   {
    sb.Append("-mpegts_flags +resend_headers+initial_discontinuity ");
    if(passThrough)
@@ -266,7 +266,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    {
     sb.Append("-muxrate ").Append(transportMuxrate).Append("k ");
     sb.Append("-pcr_period 20 -muxdelay 0.7 -muxpreload 0.5 ");
-    sb.Append(c.OutputType==OutputType.UdpMpegTs?
+    sb.Append(c.OutputType==OutputType.Udp?
        "-flush_packets 1 ":
       "-flush_packets 0 ");
     sb.Append("-avoid_negative_ts make_zero -max_interleave_delta 1000000 ");
@@ -284,9 +284,9 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   {
    if(requested==HardwareAcceleration.Auto)return h.Recommended;
    bool available=requested switch{
-    HardwareAcceleration.NvidiaCuda=>h.Nvidia,
-    HardwareAcceleration.IntelQsv=>h.Intel,
-    HardwareAcceleration.Amd=>h.Amd,
+    HardwareAcceleration.NvidiaNvenc=>h.Nvidia,
+    HardwareAcceleration.IntelQuickSync=>h.Intel,
+    HardwareAcceleration.AmdAmf=>h.Amd,
     _=>true};
    return available? requested:h.Recommended;
   }
@@ -296,17 +296,17 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   // MPEG-2 ignores the preset
   if(codec==VideoCodec.Mpeg2)return;
   var preset=string.IsNullOrWhiteSpace(requested)?"medium":requested.Trim().ToLowerInvariant();
-  if(hardware==HardwareAcceleration.NvidiaCuda)
+  if(hardware==HardwareAcceleration.NvidiaNvenc)
   {
    preset=preset switch{"ultrafast"=>"p1","superfast"=>"p2","veryfast"=>"p3","faster" or "fast"=>"p4","medium"=>"p5","slow"=>"p6","veryslow" or "slower"=>"p7",_=>"p5"};
    sb.Append(" -preset ").Append(preset).Append(' ');return;
   }
-  if(hardware==HardwareAcceleration.IntelQsv)
+  if(hardware==HardwareAcceleration.IntelQuickSync)
   {
    preset=preset is "ultrafast" or "superfast"?"veryfast":preset;
    sb.Append(" -preset ").Append(preset).Append(' ');return;
   }
-  if(hardware==HardwareAcceleration.Amd)
+  if(hardware==HardwareAcceleration.AmdAmf)
   {
    // AMF has no `-preset p1..p7`; libx264 preset names are mapped
    // to `-quality speed|balanced|quality`.
@@ -339,9 +339,9 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  /// passthrough CBR rate when constant bitrate is requested, else 0.</summary>
  public static int CalculateOutputMuxrateKbps(TranscodeChannel channel)
  {
-  if(channel.OutputType is not(OutputType.UdpMpegTs or OutputType.SrtMpegTs or OutputType.Mpegts or OutputType.RistMpegTs))return 0;
+  if(channel.OutputType is not(OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist))return 0;
   var video=EffectiveVideo(channel);
-  if(video.Enabled&&video.Codec==VideoCodec.Passthrough)
+  if(video.Enabled&&video.Codec==VideoCodec.PassThrough)
   {
    if(!video.ConstantBitrate)return 0;
    return CalculatePassThroughMuxrateKbps(channel);
@@ -363,7 +363,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   if(configured!=0 && (configured<500 || configured>200000))throw new InvalidOperationException("Passthrough TS CBR must be 500–200000 kbps, or 0 for automatic.");
   double inputRate=channel.InputBitrateKbps;
   bool rateKnown=double.IsFinite(inputRate)&&inputRate>=100;
-  int audioOverhead=channel.Audio.Enabled&&channel.Audio.Codec!=AudioCodec.Passthrough?Math.Max(0,(int)Math.Ceiling(channel.Audio.BitrateKbps/100d)*100):0;
+  int audioOverhead=channel.Audio.Enabled&&channel.Audio.Codec!=AudioCodec.PassThrough?Math.Max(0,(int)Math.Ceiling(channel.Audio.BitrateKbps/100d)*100):0;
   if(configured>0)
   {
    if(rateKnown&&configured<inputRate*1.08+audioOverhead)throw new InvalidOperationException($"Passthrough TS CBR {configured} kbps is below the known source plus transport overhead. Raise the TS CBR rate or re-encode the source.");
@@ -381,8 +381,8 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  /// <summary>True for the MPEG-TS-over-UDP output, or a generic MPEG-TS
  /// output whose destination is a udp:// URL.</summary>
  public static bool IsUdpOutput(TranscodeChannel channel)=>
-  channel.OutputType==OutputType.UdpMpegTs||
-  (channel.OutputType==OutputType.Mpegts&&
+  channel.OutputType==OutputType.Udp||
+  (channel.OutputType==OutputType.MpegTs&&
    channel.DestinationUrl.Trim().StartsWith("udp://",StringComparison.OrdinalIgnoreCase));
 
  /// <summary>Normalises a UDP destination for FFmpeg: packet and buffer sizes,

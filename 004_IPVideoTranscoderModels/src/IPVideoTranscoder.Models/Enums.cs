@@ -14,6 +14,7 @@ public enum InputType
     Rist,
     Ndi,
     WebRtc,
+    Srt,
 }
 
 public enum OutputType

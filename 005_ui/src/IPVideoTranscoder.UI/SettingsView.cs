@@ -72,7 +72,7 @@ internal sealed class SettingsView : UserControl
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 58)); table.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
         table.RowStyles.Add(new RowStyle(SizeType.Absolute, 72)); table.RowStyles.Add(new RowStyle(SizeType.Absolute, 82));
 
-        _encoder.DataSource = new[] { HardwareAcceleration.Auto, HardwareAcceleration.Software };
+        _encoder.DataSource = new[] { HardwareAcceleration.Auto, HardwareAcceleration.None };
         ConfigureEncoderDisplay();
         _theme.Items.AddRange(new object[] { "Dark", "Light" });
         _preferredGpu.SelectedIndexChanged += (_, _) => UpdateGpuDetails();
@@ -221,7 +221,7 @@ internal sealed class SettingsView : UserControl
     {
         var current = _encoder.SelectedItem is HardwareAcceleration a ? a : HardwareAcceleration.Auto;
         var fresh = options.Count == 0
-            ? new[] { HardwareAcceleration.Auto, HardwareAcceleration.Software }
+            ? new[] { HardwareAcceleration.Auto, HardwareAcceleration.None }
             : options.ToArray();
         _encoder.DataSource = null;
         _encoder.DataSource = fresh;
@@ -241,11 +241,11 @@ internal sealed class SettingsView : UserControl
             ? a switch
             {
                 HardwareAcceleration.Auto => "Auto (recommended)",
-                HardwareAcceleration.Software => "Software",
-                HardwareAcceleration.Nvidia => "NVIDIA NVENC",
+                HardwareAcceleration.None => "Software",
+                HardwareAcceleration.NvidiaNvenc => "NVIDIA NVENC",
                 HardwareAcceleration.IntelQuickSync => "Intel Quick Sync",
                 HardwareAcceleration.AmdAmf => "AMD AMF",
-                HardwareAcceleration.DecodeOnlyHardware => "D3D11VA decode",
+                HardwareAcceleration.D3D11Va => "D3D11VA decode",
                 _ => e.ListItem?.ToString()
             }
             : e.ListItem?.ToString();
@@ -338,7 +338,7 @@ internal sealed class SettingsView : UserControl
             return;
 
         var suggestion = SelectedAdapter();
-        if (suggestion is not null && suggestion.Encoder != HardwareAcceleration.Software
+        if (suggestion is not null && suggestion.Encoder != HardwareAcceleration.None
             && _encoder.Items.Cast<object>().Contains(suggestion.Encoder))
         {
             _encoder.SelectedItem = suggestion.Encoder;

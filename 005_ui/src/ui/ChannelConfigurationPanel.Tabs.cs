@@ -64,7 +64,7 @@ internal sealed partial class ChannelConfigurationPanel
             var codec = _encodingPreset.SelectedIndex switch
             {
                 2 => VideoCodec.H265,
-                3 => VideoCodec.Passthrough,
+                3 => VideoCodec.PassThrough,
                 _ => VideoCodec.H264
             };
             if (!CurrentVideoCodecOptions().Contains(codec))

@@ -102,7 +102,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             .Where(value => value != InputType.Ndi).ToArray();
         _outputType.DataSource = Enum.GetValues<OutputType>();
         _videoCodec.DataSource = Enum.GetValues<VideoCodec>();
-        _hardware.DataSource = new[] { HardwareAcceleration.Auto, HardwareAcceleration.Software };
+        _hardware.DataSource = new[] { HardwareAcceleration.Auto, HardwareAcceleration.None };
         _audioCodec.DataSource = Enum.GetValues<AudioCodec>();
         ConfigureEnumDisplay(_inputType);
         ConfigureEnumDisplay(_outputType);
@@ -112,9 +112,9 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         _videoCodec.SelectedIndexChanged += (_, _) =>
         {
             UpdateProfiles();
-            if (!_loading && _videoCodec.SelectedItem is VideoCodec.Passthrough &&
-                CurrentAudioCodecOptions().Contains(AudioCodec.Passthrough))
-                _audioCodec.SelectedItem = AudioCodec.Passthrough;
+            if (!_loading && _videoCodec.SelectedItem is VideoCodec.PassThrough &&
+                CurrentAudioCodecOptions().Contains(AudioCodec.PassThrough))
+                _audioCodec.SelectedItem = AudioCodec.PassThrough;
             UpdateVideoModeControls();
         };
         _audioCodec.SelectedIndexChanged += (_, _) => UpdateVideoModeControls();
@@ -142,7 +142,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         var selected = _hardware.SelectedItem is HardwareAcceleration selectedItem
             ? selectedItem : HardwareAcceleration.Auto;
         var values = options.Count == 0
-            ? new[] { HardwareAcceleration.Auto, HardwareAcceleration.Software }
+            ? new[] { HardwareAcceleration.Auto, HardwareAcceleration.None }
             : options.ToArray();
         _hardware.DataSource = null;
         _hardware.DataSource = values;
@@ -175,12 +175,12 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         try
         {
             _name.Text = channel.Name;
-            _encodingPreset.SelectedIndex = channel.Video.Codec == VideoCodec.Passthrough ? 3 : 0;
+            _encodingPreset.SelectedIndex = channel.Video.Codec == VideoCodec.PassThrough ? 3 : 0;
             _inputType.SelectedItem = channel.InputType;
             _sourceUrl.Text = channel.SourceUrl;
             _outputType.SelectedItem = channel.OutputType;
             _targetUrl.Text = channel.DestinationUrl;
-            if (channel.OutputType == OutputType.HlsOutput &&
+            if (channel.OutputType == OutputType.Hls &&
                 Uri.TryCreate(channel.DestinationUrl, UriKind.Absolute, out var uri) &&
                 uri.IsDefaultPort && uri.AbsolutePath.StartsWith("/hls/", StringComparison.OrdinalIgnoreCase))
                 _targetUrl.Text = HlsOutputPaths.BuildPublicUrl(
@@ -277,7 +277,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         { validationMessage = "TS CBR rate must be 0 (automatic) or at least 500 kbps."; return false; }
         if (_outputType.SelectedItem is OutputType.Udp &&
             !ValidateUdpDestination(_targetUrl.Text, out validationMessage)) return false;
-        if (_outputType.SelectedItem is OutputType.Local &&
+        if (_outputType.SelectedItem is OutputType.MpegTs &&
             _targetUrl.Text.Trim().StartsWith("udp://", StringComparison.OrdinalIgnoreCase) &&
             !ValidateUdpDestination(_targetUrl.Text, out validationMessage)) return false;
         SynchronizeInputTypeWithSource();
@@ -291,10 +291,10 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             !ValidateWebRtcGateway(_targetUrl.Text, out validationMessage)) return false;
 
         _channel.Name = _name.Text.Trim();
-        _channel.InputType = (InputType)(_inputType.SelectedItem ?? InputType.RtspUdp);
+        _channel.InputType = (InputType)(_inputType.SelectedItem ?? InputType.Rtsp);
         _channel.SourceUrl = InputTypeResolver.NormalizeSourceUrl(_sourceUrl.Text);
         _sourceUrl.Text = _channel.SourceUrl;
-        _channel.OutputType = (OutputType)(_outputType.SelectedItem ?? OutputType.RtmpServer);
+        _channel.OutputType = (OutputType)(_outputType.SelectedItem ?? OutputType.Rtmp);
         _channel.DestinationUrl = _targetUrl.Text.Trim();
         _channel.Video.Enabled = _enableVideo.Checked;
         _channel.Video.Codec = TransportCodecConstraints.Coerce(
@@ -522,7 +522,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         };
         if (dialog.ShowDialog(FindForm()) != DialogResult.OK) return;
         _sourceUrl.Text = dialog.FileName;
-        _inputType.SelectedItem = InputType.File;
+        _inputType.SelectedItem = InputType.LocalFile;
     }
 
     private void BrowseTarget()
@@ -545,7 +545,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             _outputType.SelectedItem = Path.GetExtension(dialog.FileName)
                 .Equals(".mp4", StringComparison.OrdinalIgnoreCase) ? OutputType.Mp4 :
                 Path.GetExtension(dialog.FileName)
-                    .Equals(".m3u8", StringComparison.OrdinalIgnoreCase) ? OutputType.HlsOutput : OutputType.Local;
+                    .Equals(".m3u8", StringComparison.OrdinalIgnoreCase) ? OutputType.Hls : OutputType.MpegTs;
             _targetUrl.Text = dialog.FileName;
         }
         finally { _loading = false; SetDirty(true); }
@@ -559,12 +559,12 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             Environment.SpecialFolder.MyVideos), "IP Video Transcoder Pro");
         _targetUrl.Text = output switch
         {
-            OutputType.RtmpServer => $"rtmp://{host}/live/key",
-            OutputType.RtspServer => $"rtsp://{host}:8554/key",
+            OutputType.Rtmp => $"rtmp://{host}/live/key",
+            OutputType.Rtsp => $"rtsp://{host}:8554/key",
             OutputType.Udp => "udp://239.1.1.1:1234",
             OutputType.Srt => $"srt://{host}:9000?mode=listener",
-            OutputType.HlsOutput => HlsOutputPaths.BuildPublicUrl(host, _name.Text),
-            OutputType.Local => "udp://239.1.1.1:1234",
+            OutputType.Hls => HlsOutputPaths.BuildPublicUrl(host, _name.Text),
+            OutputType.MpegTs => "udp://239.1.1.1:1234",
             OutputType.Mp4 => Path.Combine(fileDirectory, "recording.mp4"),
             OutputType.Rist => $"rist://{host}:1968",
             OutputType.Ndi => string.IsNullOrWhiteSpace(_name.Text) ? "IP Transcoder Output" : _name.Text.Trim(),
@@ -578,11 +578,11 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
     {
         _targetHint.Text = _outputType.SelectedItem switch
         {
-            OutputType.RtmpServer => "Requires an RTMP publishing server on port 1935 (MediaMTX, nginx-rtmp, SRS, …). Codecs: H.264/H.265 video · AAC/MP3 audio.",
-            OutputType.RtspServer => "Requires an RTSP server that accepts publishing at this address. Most video/audio codecs are allowed.",
-            OutputType.HlsOutput => $"Hosted by this application on HTTP port {HlsOutputPaths.HttpPort}. Codecs: H.264/H.265/AV1 · AAC/Opus/MP3.",
+            OutputType.Rtmp => "Requires an RTMP publishing server on port 1935 (MediaMTX, nginx-rtmp, SRS, …). Codecs: H.264/H.265 video · AAC/MP3 audio.",
+            OutputType.Rtsp => "Requires an RTSP server that accepts publishing at this address. Most video/audio codecs are allowed.",
+            OutputType.Hls => $"Hosted by this application on HTTP port {HlsOutputPaths.HttpPort}. Codecs: H.264/H.265/AV1 · AAC/Opus/MP3.",
             OutputType.Mp4 => "Records to an MP4 file. Codecs: H.264/H.265/AV1 (or pass-through) · AAC/Opus/MP3.",
-            OutputType.Udp or OutputType.Local => "MPEG-TS over UDP/file. Omit localaddr for Automatic routing, or bind a fixed NIC with udp://NIC_IP@multicast:port. Codecs: H.264/H.265/MPEG-2/AV1 · AAC/MP2/MP3/Opus.",
+            OutputType.Udp or OutputType.MpegTs => "MPEG-TS over UDP/file. Omit localaddr for Automatic routing, or bind a fixed NIC with udp://NIC_IP@multicast:port. Codecs: H.264/H.265/MPEG-2/AV1 · AAC/MP2/MP3/Opus.",
             OutputType.Srt => "MPEG-TS over SRT (remote endpoint must use complementary caller/listener). Codecs: H.264/H.265/MPEG-2/AV1 · AAC/MP2/MP3/Opus.",
             OutputType.Rist => "Native RIST over MPEG-TS. Codecs: H.264/H.265/MPEG-2/AV1 · AAC/MP2/MP3/Opus.",
             OutputType.Ndi => "Development output only. Enter the NDI source name; requires the locally installed NDI 6 Runtime. The runtime is not bundled.",
@@ -690,8 +690,8 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
 
     private void UpdateVideoModeControls()
     {
-        var passThrough = _videoCodec.SelectedItem is VideoCodec.Passthrough;
-        var audioPassThrough = _audioCodec.SelectedItem is AudioCodec.Passthrough;
+        var passThrough = _videoCodec.SelectedItem is VideoCodec.PassThrough;
+        var audioPassThrough = _audioCodec.SelectedItem is AudioCodec.PassThrough;
         var ndiDestination = _outputType.SelectedItem as OutputType? == OutputType.Ndi;
         foreach (Control control in new Control[] { _hardware, _frameSize, _frameRate,
             _videoBitrate, _quality, _gop, _preset, _profile, _deinterlace })
@@ -717,7 +717,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             _channels.Enabled = !audioPassThrough;
         }
         _constantBitrate.Enabled = passThrough && !ndiDestination && _outputType.SelectedItem as OutputType? is
-            OutputType.Udp or OutputType.Srt or OutputType.Local or OutputType.Rist;
+            OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist;
         _passThroughMuxrate.Enabled = _constantBitrate.Enabled && _constantBitrate.Checked;
         _tips.SetToolTip(_constantBitrate, "On: constant MPEG-TS padding, plus packet pacing for UDP. Video is copied without re-encoding. CBR requires sufficient source data; it cannot fill source outages. Off: no CBR padding or UDP rate limit.");
         _tips.SetToolTip(_passThroughMuxrate, "Total TS rate, not video bitrate. 500–200000 kbps, above peak source plus audio/TS overhead. 0 uses advertised source bandwidth + 20% headroom. If unknown, output stays unpadded and logs a warning; set an explicit rate for RTMP or media playlists without BANDWIDTH.");
@@ -780,24 +780,24 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
         combo.FormattingEnabled = true;
         combo.Format += (_, e) => e.Value = e.ListItem switch
         {
-            InputType.RtspUdp => "RTSP",
-            InputType.RtmpClient => "RTMP",
-            InputType.UdpClient => "UDP",
-            InputType.HttpClient => "HTTP",
-            InputType.HlsClient => "HLS",
-            InputType.File => "Local MP4 / file",
+            InputType.Rtsp => "RTSP",
+            InputType.Rtmp => "RTMP",
+            InputType.Udp => "UDP",
+            InputType.Http => "HTTP",
+            InputType.Hls => "HLS",
+            InputType.LocalFile => "Local MP4 / file",
             InputType.MpegTs => "MPEG-TS",
-            InputType.WebCamera => "Webcam",
+            InputType.Webcam => "Webcam",
             InputType.ScreenCapture => "Screen capture",
             InputType.Rist => "RIST",
             InputType.Ndi => "NDI",
             InputType.WebRtc => "WebRTC (MediaMTX/WHEP)",
-            OutputType.RtmpServer => "RTMP",
-            OutputType.RtspServer => "RTSP",
+            OutputType.Rtmp => "RTMP",
+            OutputType.Rtsp => "RTSP",
             OutputType.Udp => "UDP",
             OutputType.Srt => "SRT",
-            OutputType.HlsOutput => "HLS",
-            OutputType.Local => "MPEG-TS",
+            OutputType.Hls => "HLS",
+            OutputType.MpegTs => "MPEG-TS",
             OutputType.Mp4 => "MP4 recording",
             OutputType.Rist => "RIST",
             OutputType.Ndi => "NDI",
@@ -806,18 +806,18 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             VideoCodec.H265 => "H.265 / HEVC",
             VideoCodec.Av1 => "AV1",
             VideoCodec.Mpeg2 => "MPEG-2 Video",
-            VideoCodec.Passthrough => "Pass-through (no transcoding)",
+            VideoCodec.PassThrough => "Pass-through (no transcoding)",
             AudioCodec.Aac => "AAC",
             AudioCodec.Mp3 => "MP3",
             AudioCodec.Opus => "Opus",
             AudioCodec.Mp2 => "MP2",
-            AudioCodec.Passthrough => "Pass-through (copy)",
+            AudioCodec.PassThrough => "Pass-through (copy)",
             HardwareAcceleration.Auto => "Auto (recommended)",
-            HardwareAcceleration.Software => "Software",
-            HardwareAcceleration.Nvenc => "NVIDIA NVENC",
-            HardwareAcceleration.Qsv => "Intel Quick Sync",
-            HardwareAcceleration.Amf => "AMD AMF",
-            HardwareAcceleration.D3d11va => "D3D11VA decode",
+            HardwareAcceleration.None => "Software",
+            HardwareAcceleration.NvidiaNvenc => "NVIDIA NVENC",
+            HardwareAcceleration.IntelQuickSync => "Intel Quick Sync",
+            HardwareAcceleration.AmdAmf => "AMD AMF",
+            HardwareAcceleration.D3D11Va => "D3D11VA decode",
             _ => e.ListItem?.ToString()
         };
     }

@@ -47,10 +47,10 @@ internal sealed class AboutView : UserControl
     public void UpdateLicense(LicenseStatus status)
     {
         _licenseState.Text = string.IsNullOrWhiteSpace(status.DisplayText) ? status.State.ToString() : status.DisplayText;
-        _licenseState.ForeColor = status.IsPastExpiry || status.IsHardExpired ? Theme.Danger : (status.State is LicenseState.Trial or LicenseState.Active ? Theme.Success : Theme.Muted);
+        _licenseState.ForeColor = status.IsPastExpiry || status.IsHardExpired ? Theme.Danger : (status.State is LicenseState.Trial or LicenseState.Licensed ? Theme.Success : Theme.Muted);
         var maskedInstalledKey = string.IsNullOrWhiteSpace(status.InstalledKey) ? "Not installed" : "•••• " + status.InstalledKey[^Math.Min(6, status.InstalledKey.Length)..];
         _licenseDetail.Text = $"State: {status.State}\nPlan: {status.Plan}\nInstalled key: {maskedInstalledKey}\nDays remaining: {status.DaysRemaining}\n" +
             (status.IsHardExpired ? "Activation is required to start streams." : status.IsPastExpiry ? "Expired — renew the license to restore access." : "License status is enforced by the production licensing service.");
-        _activateButton.Text = status.State == LicenseState.Unlicensed ? "Activate license" : "Change / renew license";
+        _activateButton.Text = status.State == LicenseState.Unregistered ? "Activate license" : "Change / renew license";
     }
 }

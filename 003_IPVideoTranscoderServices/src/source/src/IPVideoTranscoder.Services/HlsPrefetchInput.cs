@@ -11,13 +11,11 @@ namespace IPVideoTranscoder.Services;
 /// <summary>Bounded loopback HLS window that preserves its upstream discontinuity boundaries.</summary>
 public sealed class HlsPrefetchInput : IAsyncDisposable
 {
-    private static readonly HttpClient SharedHttp = new(new SocketsHttpHandler
+    private static readonly HttpClient SharedHttp = new(new HttpClientHandler
     {
-        ConnectTimeout = TimeSpan.FromSeconds(5),
         MaxConnectionsPerServer = 64,
-        PooledConnectionLifetime = TimeSpan.FromMinutes(2),
         UseCookies = false,
-        AutomaticDecompression = System.Net.DecompressionMethods.All,
+        AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
     })
     {
         Timeout = Timeout.InfiniteTimeSpan,

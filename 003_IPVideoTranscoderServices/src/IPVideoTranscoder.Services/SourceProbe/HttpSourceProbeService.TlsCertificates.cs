@@ -1,3 +1,0 @@
-namespace IPVideoTranscoder.Services;
-
-internal enum SourceInputFailureKind { Tls, Dns, Http, Timeline }
