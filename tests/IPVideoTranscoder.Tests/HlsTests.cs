@@ -72,7 +72,7 @@ public class HlsTests
     }
 }
 
-/// <summary>A loopback HLS origin: the playlist the test sets, and numbered MPEG-TS segments.</summary>
+/// <summary>A loopback HLS origin: the playlist the test sets, and numbered MPEG-TS segments (synthetic unless the test hands its own).</summary>
 internal sealed class HlsSourceServer : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -91,6 +91,7 @@ internal sealed class HlsSourceServer : IDisposable
 
     public string Url { get; }
     public string Playlist { get; set; } = "";
+    public Func<long, byte[]> Segments { get; set; } = Segment;
 
     public static byte[] Segment(long sequence)
     {
@@ -107,7 +108,7 @@ internal sealed class HlsSourceServer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
             var path = context.Request.Url!.AbsolutePath;
-            var body = path.EndsWith(".m3u8") ? Encoding.UTF8.GetBytes(Playlist) : Segment(long.Parse(Path.GetFileNameWithoutExtension(path)));
+            var body = path.EndsWith(".m3u8") ? Encoding.UTF8.GetBytes(Playlist) : Segments(long.Parse(Path.GetFileNameWithoutExtension(path)));
             context.Response.ContentLength64 = body.Length;
             try { await context.Response.OutputStream.WriteAsync(body, 0, body.Length); context.Response.Close(); }
             catch (Exception) { }
