@@ -58,7 +58,7 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_folder, "license-v2.dat")));
     }
 
-    private sealed class RefusingHandler(HttpStatusCode status, string body) : HttpMessageHandler
+    internal sealed class RefusingHandler(HttpStatusCode status, string body) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
             Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, Encoding.UTF8, "application/json"), RequestMessage = request });

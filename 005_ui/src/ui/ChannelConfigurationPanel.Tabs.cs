@@ -33,8 +33,9 @@ internal sealed partial class ChannelConfigurationPanel
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
-            IntPtr margins = (8 << 16) | 8;
-            SendMessage(Handle, EmSetMargins, EcLeftMargin | EcRightMargin, margins);
+            if (!OperatingSystem.IsWindows()) return;
+            IntPtr margins = new((8 << 16) | 8);
+            SendMessage(Handle, EmSetMargins, (IntPtr)(EcLeftMargin | EcRightMargin), margins);
         }
     }
 

@@ -59,7 +59,7 @@ internal static class Program
         {
             // WinForms initialization and WM association.
             ApplicationConfiguration.Initialize();
-            SetCurrentProcessExplicitAppUserModelID("TorviLix.IPVideoTranscoderPro.v2");
+            if (OperatingSystem.IsWindows()) SetCurrentProcessExplicitAppUserModelID("TorviLix.IPVideoTranscoderPro.v2");
             // Windows Forms delivers several exception types to WinForms'
             // thread-exception dispatcher. WinForms itself decides what is safe to
             // continue from; exiting the process from an earlier handler prevents

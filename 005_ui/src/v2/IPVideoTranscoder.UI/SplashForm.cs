@@ -67,3 +67,70 @@ internal sealed class MetricCard : RoundedSurface
         e.Graphics.FillRectangle(fillBrush, 18, Height - 20, (float)((Width - 36) * _fraction), 4);
     }
 }
+
+/// <summary>Shows the preflight checks; OK when they allow the program to continue.</summary>
+internal sealed class SplashForm : Form
+{
+    private readonly IPVideoTranscoder.Core.IPreflightService _preflight;
+    private readonly TableLayoutPanel _steps = new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
+    private readonly ProgressBar _progress = new() { Dock = DockStyle.Top, Height = 8, Maximum = 100 };
+    private readonly Button _close = Theme.Button("Close");
+
+    public SplashForm(IPVideoTranscoder.Core.IPreflightService preflight)
+    {
+        _preflight = preflight;
+        Text = "IP Video Transcoder Pro";
+        Icon = Branding.LoadIcon();
+        ClientSize = new Size(560, 400);
+        StartPosition = FormStartPosition.CenterScreen;
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        MaximizeBox = false;
+        BackColor = Theme.Panel;
+        ForeColor = Theme.Text;
+        Padding = new Padding(32, 24, 32, 24);
+        _steps.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+        _steps.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        _close.Visible = false;
+        _close.Dock = DockStyle.Bottom;
+        _close.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        var title = Theme.Label("IP Video Transcoder Pro");
+        title.Font = new Font("Segoe UI Semibold", 18F);
+        title.Dock = DockStyle.Top;
+        Controls.Add(_steps);
+        Controls.Add(new Panel { Dock = DockStyle.Top, Height = 16 });
+        Controls.Add(_progress);
+        Controls.Add(title);
+        Controls.Add(new PictureBox { Image = Branding.LoadLogo(Theme.Panel), SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Top, Height = 110 });
+        Controls.Add(_close);
+    }
+
+    protected override async void OnShown(EventArgs e)
+    {
+        base.OnShown(e);
+        var result = await _preflight.RunAsync(new Progress<PreflightStep>(Show));
+        if (result.CanContinue)
+        {
+            DialogResult = DialogResult.OK;
+            Close();
+            return;
+        }
+        _close.Visible = true;
+    }
+
+    private void Show(PreflightStep step)
+    {
+        var row = Enumerable.Range(0, _steps.RowCount).FirstOrDefault(r => _steps.GetControlFromPosition(0, r)?.Text == step.Name, -1);
+        if (row < 0)
+        {
+            row = _steps.RowCount++;
+            _steps.Controls.Add(Theme.Label(step.Name), 0, row);
+            var label = Theme.Label("", muted: true);
+            label.MaximumSize = new Size(ClientSize.Width - 230, 0);
+            _steps.Controls.Add(label, 1, row);
+        }
+        var detail = _steps.GetControlFromPosition(1, row)!;
+        detail.Text = step.State == PreflightState.Checking ? "Checking…" : $"{step.State}: {step.Detail}";
+        detail.ForeColor = step.State switch { PreflightState.Failed => Theme.Danger, PreflightState.Warning => Color.DarkOrange, PreflightState.Passed => Theme.Success, _ => Theme.Muted };
+        _progress.Value = Math.Clamp(step.Progress, 0, 100);
+    }
+}
