@@ -32,16 +32,17 @@ public sealed class UiTests : IDisposable
 
     internal static T Find<T>(Control parent, string text) where T : Control => All(parent).OfType<T>().First(control => control.Text == text);
 
-    internal static MainForm MainWindow(string folder, out SqliteChannelRepository repository)
+    internal static MainForm MainWindow(string folder, out SqliteChannelRepository repository, out TranscodeManager manager, string ffmpeg = "")
     {
         var log = new AppLog(Path.Combine(folder, "Logs"));
         var settings = new SettingsService(folder);
-        settings.LoadAsync().GetAwaiter().GetResult();
+        settings.SaveAsync(new AppSettings { FfmpegPath = ffmpeg }).GetAwaiter().GetResult();
         repository = new SqliteChannelRepository(folder);
         repository.InitializeAsync().GetAwaiter().GetResult();
         var license = new LicenseService(folder, new HttpClient(new LicenseServiceTests.RefusingHandler(HttpStatusCode.ServiceUnavailable, "")) { BaseAddress = new Uri("https://licensing.invalid") }, Convert.ToBase64String(new byte[32]), "test");
         var hardware = new HardwareDetectionService(() => []);
-        return new MainForm(TranscodeManagerTests.Manager(settings, log), repository, settings, hardware, license, log);
+        manager = TranscodeManagerTests.Manager(settings, log);
+        return new MainForm(manager, repository, settings, hardware, license, log, new WindowsStartupService(Path.Combine(folder, "app.exe")));
     }
 
     [Fact]
@@ -64,18 +65,85 @@ public sealed class UiTests : IDisposable
         Assert.StartsWith("Enter a valid UDP destination", message);
     }
 
-    [Fact]
-    public void ASavedEditReachesTheRepository()
+    private static TranscodeChannel Channel(string name) =>
+        new() { Name = name, SourceUrl = "rtsp://cam/" + name, OutputType = OutputType.Rtmp, DestinationUrl = "rtmp://server/live/" + name };
+
+    private static string[] Names(MainForm form) => All(form).OfType<ListView>().First().Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text).ToArray();
+
+    private static MainForm Shown(MainForm form, params string[] names)
     {
-        var channel = new TranscodeChannel { Name = "Lobby", SourceUrl = "rtsp://cam/lobby", OutputType = OutputType.Rtmp, DestinationUrl = "rtmp://server/live/lobby" };
-        using var form = MainWindow(_folder, out var repository);
-        repository.UpsertAsync(channel).GetAwaiter().GetResult();
         form.Show();
-        Pump(() => All(form).OfType<TextBox>().Any(box => box.Text == "Lobby"));
+        Pump(() => Names(form).SequenceEqual(names));
+        return form;
+    }
+
+    [Fact]
+    public void ASavedEditReachesTheRepositoryAndStartsWaitForALicense()
+    {
+        using var form = MainWindow(_folder, out var repository, out _);
+        repository.UpsertAsync(Channel("Lobby")).GetAwaiter().GetResult();
+        using var dialogs = new DialogAnswerer(form, "OK");
+        Shown(form, "Lobby");
         Find<TextBox>(form, "Lobby").Text = "Lobby camera";
         Find<Button>(form, "Save").PerformClick();
         Pump(() => repository.GetAllAsync().GetAwaiter().GetResult().Single().Name == "Lobby camera");
-        Assert.Contains("Lobby camera", All(form).OfType<ListView>().Single().Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text));
+        Assert.Equal(["Lobby camera"], Names(form));
+        Pump(() => dialogs.Seen.Any(text => text.StartsWith("Activate IP Video Transcoder Pro")));
+        Find<Button>(form, "Start").PerformClick();
+        Pump(() => dialogs.Seen.Any(text => text.StartsWith("License: Channels cannot start: Trial not registered")));
+        Assert.Equal(ChannelStatus.Stopped, ((TranscodeChannel)All(form).OfType<ListView>().First().Items[0].Tag).Status);
+    }
+
+    [Fact]
+    public void ARestoreReplacesTheListAndABadFileShowsItsMessage()
+    {
+        var backupSource = new SqliteChannelRepository(Path.Combine(_folder, "other"));
+        backupSource.InitializeAsync().GetAwaiter().GetResult();
+        foreach (var name in new[] { "North", "South" }) backupSource.UpsertAsync(Channel(name)).GetAwaiter().GetResult();
+        var backup = Path.Combine(_folder, "backup.json");
+        backupSource.ExportAsync(backup).GetAwaiter().GetResult();
+        File.WriteAllText(Path.Combine(_folder, "bad.json"), "{ broken");
+
+        using var form = MainWindow(_folder, out var repository, out _);
+        repository.UpsertAsync(Channel("Old")).GetAwaiter().GetResult();
+        using var dialogs = new DialogAnswerer(form, "Yes");
+        Shown(form, "Old");
+        var restore = form.RestoreFromAsync(backup);
+        Pump(() => restore.IsCompleted && Names(form).SequenceEqual(["North", "South"]));
+        Assert.Contains(dialogs.Seen, text => text.StartsWith("Restore channels: Restore 2 channel(s) from backup.json?"));
+        Assert.Equal(["North", "South"], repository.GetAllAsync().GetAwaiter().GetResult().Select(c => c.Name));
+
+        restore = form.RestoreFromAsync(Path.Combine(_folder, "bad.json"));
+        Pump(() => restore.IsCompleted);
+        Assert.Contains(dialogs.Seen, text => text.StartsWith("Restore channels: The file is not a readable channel backup"));
+        Assert.Equal(["North", "South"], Names(form));
+    }
+
+    [Fact]
+    public void ClosingWithRunningChannelsOffersCancelTrayOrExit()
+    {
+        var ffmpeg = Path.Combine(_folder, "ffmpeg");
+        File.WriteAllText(ffmpeg, "#!/bin/bash\nsleep 60\n");
+        Process.Start("chmod", $"+x \"{ffmpeg}\"")!.WaitForExit();
+        var form = MainWindow(_folder, out var repository, out var manager, ffmpeg);
+        repository.UpsertAsync(Channel("Live")).GetAwaiter().GetResult();
+        using var dialogs = new DialogAnswerer(form, "Cancel");
+        Shown(form, "Live");
+        var channel = (TranscodeChannel)All(form).OfType<ListView>().First().Items[0].Tag;
+        var start = manager.StartAsync(channel);
+        Pump(() => start.IsCompleted);
+
+        form.Close();
+        Assert.True(form.Visible);
+        dialogs.Answer = "Minimize to tray";
+        form.Close();
+        Assert.False(form.Visible);
+        Assert.Equal(ChannelStatus.Starting, channel.Status);
+        dialogs.Answer = "Exit";
+        form.Close();
+        Pump(() => form.IsDisposed);
+        Assert.Equal(ChannelStatus.Stopped, channel.Status);
+        Assert.Equal(3, dialogs.Seen.Count(text => text.StartsWith("Close IP Video Transcoder Pro: 1 channel(s) are running")));
     }
 
     [Fact]
@@ -99,4 +167,34 @@ public sealed class UiTests : IDisposable
 
     private static PreflightService Preflight(string folder) =>
         new(new SettingsService(folder), new SqliteChannelRepository(folder), new HardwareDetectionService(() => []), new AppLog(Path.Combine(folder, "Logs")));
+}
+
+/// <summary>Answers the dialogs a window opens, from a timer that keeps ticking inside their modal loops, and notes what each said.</summary>
+internal sealed class DialogAnswerer : IDisposable
+{
+    private readonly System.Windows.Forms.Timer _timer = new() { Interval = 100 };
+
+    public DialogAnswerer(Form owner, string answer)
+    {
+        Answer = answer;
+        _timer.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(form => form != owner && form.Visible).ToList())
+            {
+                var message = dialog.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(dialog)
+                    ?? string.Join(" ", UiTests.All(dialog).OfType<Label>().Select(label => label.Text));
+                Seen.Add($"{dialog.Text}: {message}");
+                var buttons = UiTests.All(dialog).OfType<Button>().ToList();
+                var button = buttons.FirstOrDefault(b => b.Text.Replace("&", "") == Answer) ?? buttons.FirstOrDefault(b => b.Text.Replace("&", "") == "OK");
+                if (button is null) dialog.Close();
+                else button.PerformClick();
+            }
+        };
+        _timer.Start();
+    }
+
+    public string Answer { get; set; }
+    public List<string> Seen { get; } = [];
+
+    public void Dispose() => _timer.Dispose();
 }

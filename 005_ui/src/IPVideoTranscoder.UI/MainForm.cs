@@ -14,7 +14,15 @@ internal sealed class MainForm : Form
     private readonly IHardwareDetectionService _hardware;
     private readonly ILicenseService _license;
     private readonly IAppLog _log;
+    private readonly IWindowsStartupService _windowsStartup;
     private readonly ChannelConfigurationPanel _editor = new();
+    private readonly SettingsView _settingsView;
+    private readonly AboutView _about;
+    private readonly ListView _logView = new()
+    {
+        Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 9.5F),
+    };
+    private readonly NotifyIcon _tray = new() { Text = "IP Video Transcoder Pro" };
     private readonly ListView _list = new()
     {
         Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false,
@@ -32,11 +40,12 @@ internal sealed class MainForm : Form
     private LicenseStatus? _licenseStatus;
     private TranscodeChannel? _selected;
     private bool _selecting;
+    private bool _exiting;
 
     public MainForm(ITranscodeManager manager, IChannelRepository repository, ISettingsService settings,
-        IHardwareDetectionService hardware, ILicenseService license, IAppLog log)
+        IHardwareDetectionService hardware, ILicenseService license, IAppLog log, IWindowsStartupService windowsStartup)
     {
-        _manager = manager; _repository = repository; _settings = settings; _hardware = hardware; _license = license; _log = log;
+        _manager = manager; _repository = repository; _settings = settings; _hardware = hardware; _license = license; _log = log; _windowsStartup = windowsStartup;
         Text = "IP Video Transcoder Pro";
         Icon = Branding.LoadIcon();
         ClientSize = new Size(1400, 860);
@@ -46,7 +55,15 @@ internal sealed class MainForm : Form
         ForeColor = Theme.Text;
 
         _pages["Channels"] = BuildChannelsPage();
-        foreach (var name in new[] { "Settings", "License", "Log" }) _pages[name] = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background };
+        _settingsView = new SettingsView(settings, windowsStartup, hardware);
+        _settingsView.BackupChannelsRequested += async (_, _) => await BackupAsync();
+        _settingsView.RestoreChannelsRequested += async (_, _) => await RestoreAsync();
+        _pages["Settings"] = _settingsView;
+        _about = new AboutView(ActivateAsync, RefreshLicenseAsync);
+        _pages["License"] = _about;
+        _pages["Log"] = BuildLogPage();
+        _tray.Icon = Icon ?? SystemIcons.Application;
+        _tray.Click += (_, _) => RestoreFromTray();
         Controls.Add(_content);
         Controls.Add(BuildNavigation());
         ShowPage("Channels");
@@ -141,9 +158,17 @@ internal sealed class MainForm : Form
         try
         {
             await LoadChannelsAsync();
-            _editor.SetAvailableAccelerations(HardwareAccelerationOptions.For(await _hardware.DetectAsync()));
-            await RefreshLicenseAsync();
+            var accelerations = HardwareAccelerationOptions.For(await _hardware.DetectAsync());
+            _editor.SetAvailableAccelerations(accelerations);
+            _settingsView.SetAvailableEncoders(accelerations);
+            try { await RefreshLicenseAsync(); }
+            catch (Exception ex) { _log.Error(ex, "The license status could not be read"); }
             _refresh.Start();
+            if (_licenseStatus?.State == LicenseState.Unregistered)
+            {
+                using var registration = new RegistrationForm(_license);
+                if (registration.ShowDialog(this) == DialogResult.OK) await RefreshLicenseAsync();
+            }
             var settings = _settings.Current;
             var autoStart = _channels.Where(channel => settings.AutoStartChannels || channel.AutoStart).ToList();
             if (autoStart.Count == 0) return;
@@ -170,9 +195,15 @@ internal sealed class MainForm : Form
 
     private async Task RefreshLicenseAsync()
     {
-        try { _licenseStatus = await _license.GetStatusAsync(); }
-        catch (Exception ex) { _log.Error(ex, "The license status could not be read"); }
-        _editor.SetEditingEnabled(_licenseStatus?.GuiLocked != true);
+        _licenseStatus = await _license.GetStatusAsync();
+        _about.UpdateLicense(_licenseStatus);
+        _editor.SetEditingEnabled(!_licenseStatus.GuiLocked);
+    }
+
+    private async Task ActivateAsync()
+    {
+        using var activation = new ActivationForm(_license);
+        if (activation.ShowDialog(this) == DialogResult.OK) await RefreshLicenseAsync();
     }
 
     private bool CanStart(out string refusal)
@@ -352,5 +383,149 @@ internal sealed class MainForm : Form
             $"fetch failures {c.HlsFetchFailures} · expired {c.HlsExpiredFetches} · skipped {c.HlsSkippedSegments}\n" +
             $"UDP: input wait {c.UdpInputWaitSeconds:N1} s · pacing wait {c.UdpPacingWaitSeconds:N1} s · send retries {c.UdpSendRetries}",
             "Stream diagnostics", MessageBoxButtons.OK, MessageBoxIcon.Information);
+    }
+
+    private async Task BackupAsync()
+    {
+        using var dialog = new SaveFileDialog { Title = "Backup channels", Filter = "Channel backup (*.json)|*.json", FileName = $"channels-{DateTime.Now:yyyyMMdd-HHmm}.json" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        try
+        {
+            await _repository.ExportAsync(dialog.FileName);
+            MessageBox.Show(this, $"{_channels.Count} channel(s) backed up to {dialog.FileName}.", "Backup channels", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception ex)
+        {
+            _log.Error(ex, "Channel backup failed");
+            MessageBox.Show(this, ex.Message, "Backup channels", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    private async Task RestoreAsync()
+    {
+        using var dialog = new OpenFileDialog { Title = "Restore channels", Filter = "Channel backup (*.json)|*.json|All files|*.*", CheckFileExists = true };
+        if (dialog.ShowDialog(this) == DialogResult.OK) await RestoreFromAsync(dialog.FileName);
+    }
+
+    /// <summary>Validates the backup, asks, stops the running channels and replaces every channel with the backup's.</summary>
+    internal async Task RestoreFromAsync(string path)
+    {
+        try
+        {
+            var count = await _repository.ValidateBackupAsync(path);
+            if (MessageBox.Show(this, $"Restore {count} channel(s) from {Path.GetFileName(path)}? This replaces all current channels and stops the running ones.",
+                    "Restore channels", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            await StopAllAsync();
+            await _repository.RestoreAsync(path);
+            await LoadChannelsAsync();
+            _log.Information($"Restored {count} channel(s) from {path}.");
+        }
+        catch (Exception ex)
+        {
+            _log.Warning($"Channel restore failed: {ex.Message}");
+            MessageBox.Show(this, ex.Message, "Restore channels", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+
+    private Control BuildLogPage()
+    {
+        var page = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Background, Padding = new Padding(20) };
+        foreach (var (caption, width) in new[] { ("Time", 170), ("Level", 100), ("Message", 1000) }) _logView.Columns.Add(caption, width);
+        page.Controls.Add(_logView);
+        _log.EntryWritten += (_, entry) =>
+        {
+            if (!IsHandleCreated || IsDisposed) return;
+            BeginInvoke(new Action(() =>
+            {
+                var row = _logView.Items.Add(new ListViewItem([entry.Timestamp.ToString("yyyy-MM-dd HH:mm:ss"), entry.Level, entry.Message]));
+                row.ForeColor = entry.Level switch { "Error" => Theme.Danger, "Warning" => Color.DarkOrange, _ => Theme.Text };
+                while (_logView.Items.Count > 1000) _logView.Items.RemoveAt(0);
+                row.EnsureVisible();
+            }));
+        };
+        return page;
+    }
+
+    protected override async void OnFormClosing(FormClosingEventArgs e)
+    {
+        base.OnFormClosing(e);
+        if (_exiting || e.CloseReason != CloseReason.UserClosing || !_channels.Any(IsActive)) return;
+        e.Cancel = true;
+        switch (AskClose())
+        {
+            case ClosePromptChoice.MinimizeToTray:
+                Hide();
+                _tray.Visible = true;
+                _tray.ShowBalloonTip(3000, "IP Video Transcoder Pro", "Channels keep running. Click the tray icon to open the window.", ToolTipIcon.Info);
+                break;
+            case ClosePromptChoice.Exit:
+                await ExitAsync();
+                break;
+        }
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        _tray.Dispose();
+        _refresh.Dispose();
+        _manager.ChannelUpdated -= OnChannelUpdated;
+        base.OnFormClosed(e);
+    }
+
+    private ClosePromptChoice AskClose()
+    {
+        using var prompt = new Form
+        {
+            Text = "Close IP Video Transcoder Pro", ClientSize = new Size(520, 170), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+            MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, BackColor = Theme.Panel, ForeColor = Theme.Text, Padding = new Padding(24),
+        };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, BackColor = Theme.Panel };
+        var choice = ClosePromptChoice.Cancel;
+        foreach (var (text, value, back) in new[] { ("Cancel", ClosePromptChoice.Cancel, (Color?)null), ("Exit", ClosePromptChoice.Exit, Theme.Danger), ("Minimize to tray", ClosePromptChoice.MinimizeToTray, Theme.Accent) })
+        {
+            var button = Theme.Button(text, back);
+            button.AutoSize = true;
+            button.Click += (_, _) => { choice = value; prompt.Close(); };
+            buttons.Controls.Add(button);
+        }
+        var message = Theme.Label($"{_channels.Count(IsActive)} channel(s) are running. Minimize to the tray to keep them running, or exit to stop them.");
+        message.MaximumSize = new Size(470, 0);
+        prompt.Controls.Add(message);
+        prompt.Controls.Add(buttons);
+        prompt.ShowDialog(this);
+        return choice;
+    }
+
+    private async Task ExitAsync()
+    {
+        _batch.Cancel();
+        using var progressForm = new Form
+        {
+            Text = "Shutting down", ClientSize = new Size(420, 110), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+            ControlBox = false, ShowInTaskbar = false, BackColor = Theme.Panel, ForeColor = Theme.Text, Padding = new Padding(20),
+        };
+        var status = Theme.Label("Stopping channels…");
+        status.Dock = DockStyle.Top;
+        var bar = new ProgressBar { Dock = DockStyle.Bottom, Height = 12 };
+        progressForm.Controls.Add(status);
+        progressForm.Controls.Add(bar);
+        progressForm.Show(this);
+        await _manager.StopAllAsync(new Progress<ShutdownProgress>(progress =>
+        {
+            bar.Maximum = Math.Max(1, progress.Total);
+            bar.Value = Math.Min(bar.Maximum, progress.Completed);
+            status.Text = $"{progress.Completed} / {progress.Total} · {progress.Message}";
+        }));
+        _exiting = true;
+        progressForm.Close();
+        Close();
+    }
+
+    private void RestoreFromTray()
+    {
+        Show();
+        WindowState = FormWindowState.Normal;
+        Activate();
+        _tray.Visible = false;
     }
 }
