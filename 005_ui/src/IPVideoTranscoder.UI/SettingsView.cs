@@ -454,7 +454,7 @@ internal sealed class SettingsView : UserControl
                 Language = old.Language
             };
             await _service.SaveAsync(settings);
-            _windowsStartup.SetEnabled(settings.LaunchAtWindowsStartup);
+            if (settings.LaunchAtWindowsStartup != _windowsStartup.IsEnabled) _windowsStartup.SetEnabled(settings.LaunchAtWindowsStartup);
             if (FindForm() is { } form) Theme.Apply(form, settings.Theme);
             UpdateFfmpegStatus();
             _saveStatus.ForeColor = Theme.Success;
