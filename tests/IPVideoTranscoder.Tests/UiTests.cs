@@ -154,12 +154,14 @@ public sealed class UiTests : IDisposable
             splash.Show();
             Pump(() => splash.DialogResult == DialogResult.OK);
         }
-        File.WriteAllText(Path.Combine(_folder, "settings.json"), "{ broken");
+        File.WriteAllText(Path.Combine(_folder, "settings.json"), "{\"theme\": \"Dark\", \"reconnectDelaySeconds\": ");
         using (var splash = new SplashForm(Preflight(_folder)))
         {
             splash.Show();
             Pump(() => Find<Button>(splash, "Close").Visible);
             Assert.Contains(All(splash).OfType<Label>(), label => label.Text.StartsWith("Failed:"));
+            var close = Find<Button>(splash, "Close");
+            Assert.True(close.Top >= All(splash).OfType<TableLayoutPanel>().Single().Bottom && close.Bottom <= splash.ClientSize.Height);
             Find<Button>(splash, "Close").PerformClick();
             Assert.Equal(DialogResult.Cancel, splash.DialogResult);
         }

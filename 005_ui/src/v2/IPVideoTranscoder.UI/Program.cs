@@ -90,7 +90,9 @@ internal static class Program
             services.AddTransient<SplashForm>();
             services.AddTransient<MainForm>();
 
-            await using ServiceProvider provider = services.BuildServiceProvider();
+            ServiceProvider provider = services.BuildServiceProvider();
+            // The rest of RunAsync must not wait for a message loop: after the splash none may run.
+            await using System.Runtime.CompilerServices.ConfiguredAsyncDisposable providerDisposal = provider.ConfigureAwait(false);
             IAppLog log = provider.GetRequiredService<IAppLog>();
             _log = log;
             log.Information($"Application starting: version {Application.ProductVersion}, " +

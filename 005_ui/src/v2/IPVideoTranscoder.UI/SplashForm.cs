@@ -132,5 +132,6 @@ internal sealed class SplashForm : Form
         detail.Text = step.State == PreflightState.Checking ? "Checking…" : $"{step.State}: {step.Detail}";
         detail.ForeColor = step.State switch { PreflightState.Failed => Theme.Danger, PreflightState.Warning => Color.DarkOrange, PreflightState.Passed => Theme.Success, _ => Theme.Muted };
         _progress.Value = Math.Clamp(step.Progress, 0, 100);
+        ClientSize = new Size(ClientSize.Width, Math.Max(ClientSize.Height, _steps.Bottom + 16 + _close.Height + Padding.Bottom));
     }
 }
