@@ -60,17 +60,21 @@ public sealed class TranscodeManagerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AFileRecordsToMp4WithProgressUntilStopped()
+    public async Task AFileRecordsToAWholeMp4AndFinishesAtItsEnd()
     {
         var output = Path.Combine(_folder, "recordings", "out.mp4");
         var channel = Channel(_clip, OutputType.Mp4, output);
-        await _manager.StartAsync(channel);
-        await WaitUntilAsync(() => channel.Uptime > TimeSpan.Zero && File.Exists(output) && new FileInfo(output).Length > 10_000);
-        Assert.True(channel.EncodingSpeed > 0);
-        Assert.True(channel.CurrentBitrateKbps > 0);
-        await _manager.StopAsync(channel.Id);
-        Assert.Equal((ChannelStatus.Stopped, "Stopped"), (channel.Status, channel.StatusMessage));
-        lock (_updates) Assert.Contains(ChannelStatus.Running, _updates);
+        for (var run = 1; run <= 2; run++)
+        {
+            await _manager.StartAsync(channel);
+            await WaitUntilAsync(() => channel.Status == ChannelStatus.Stopped);
+        }
+        Assert.Equal(("Finished: the source file was read to its end", 0, 0), (channel.StatusMessage, channel.ErrorCount, channel.RecoveryCount));
+        Assert.True(channel.Uptime > TimeSpan.FromSeconds(5));
+        lock (_updates)
+            Assert.Equal((2, true, false), (_updates.Count(status => status == ChannelStatus.Starting), _updates.Contains(ChannelStatus.Running), _updates.Contains(ChannelStatus.Reconnecting)));
+        using var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{output}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        Assert.InRange(double.Parse(probe.StandardOutput.ReadToEnd().Trim(), System.Globalization.CultureInfo.InvariantCulture), 5.5, 6.5);
     }
 
     [Fact]

@@ -127,6 +127,14 @@ public sealed class TranscodeManager(
                 session.RestartRequested = false;
                 continue;
             }
+            if (session.Finished)
+            {
+                _sessions.TryRemove(channel.Id, out _);
+                channel.Fps = 0; channel.CurrentBitrateKbps = 0; channel.EncodingSpeed = 0; channel.CpuUsage = 0; channel.GpuUsage = 0;
+                SetStatus(channel, ChannelStatus.Stopped, "Finished: the source file was read to its end");
+                log.Information($"Channel '{channel.Name}' finished: FFmpeg read the source file to its end.");
+                return;
+            }
 
             channel.ErrorCount++;
             failedRuns = session.ReachedRunning ? 1 : failedRuns + 1;
@@ -179,6 +187,7 @@ public sealed class TranscodeManager(
             var exitCode = await RunFfmpegAsync(session, arguments, prefetch,
                 pacedInput is null ? null : (exited, token) => PaceUdpAsync(channel, pacedInput, sender!, destination!, pacedRate, exited, token));
             if (prefetch?.InputFailure is { } inputFailure) throw inputFailure;
+            session.Finished = exitCode == 0 && InputTypeResolver.Resolve(channel.InputType, channel.SourceUrl) == InputType.LocalFile;
             return session.SourceFailure ?? prefetch?.Failure ?? session.LastErrors.LastOrDefault() ?? $"FFmpeg exited with code {exitCode}.";
         }
         finally
@@ -442,6 +451,7 @@ public sealed class TranscodeManager(
         public string Ffmpeg { get; set; } = "";
         public bool ReachedRunning { get; set; }
         public bool RestartRequested { get; set; }
+        public bool Finished { get; set; }
         public int? MuxrateOverride { get; set; }
         public CbrMuxrateRecovery MuxrateRecovery { get; } = new();
         public string? SourceFailure { get; set; }
