@@ -162,7 +162,7 @@ public sealed class UiTests : IDisposable
             Assert.Contains(All(splash).OfType<Label>(), label => label.Text.StartsWith("Failed:"));
             var close = Find<Button>(splash, "Close");
             Assert.True(close.Top >= All(splash).OfType<TableLayoutPanel>().Single().Bottom && close.Bottom <= splash.ClientSize.Height);
-            Find<Button>(splash, "Close").PerformClick();
+            close.PerformClick();
             Assert.Equal(DialogResult.Cancel, splash.DialogResult);
         }
     }

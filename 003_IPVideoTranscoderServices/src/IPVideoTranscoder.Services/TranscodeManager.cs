@@ -74,8 +74,7 @@ public sealed class TranscodeManager(
         SetStatus(channel, ChannelStatus.Stopping, "Stopping…");
         session.Stop.Cancel();
         await session.Loop;
-        channel.Fps = 0; channel.CurrentBitrateKbps = 0; channel.EncodingSpeed = 0; channel.CpuUsage = 0; channel.GpuUsage = 0;
-        SetStatus(channel, ChannelStatus.Stopped, "Stopped");
+        SetStopped(channel, "Stopped");
         log.Information($"Channel '{channel.Name}' stopped.");
     }
 
@@ -130,8 +129,7 @@ public sealed class TranscodeManager(
             if (session.Finished)
             {
                 _sessions.TryRemove(channel.Id, out _);
-                channel.Fps = 0; channel.CurrentBitrateKbps = 0; channel.EncodingSpeed = 0; channel.CpuUsage = 0; channel.GpuUsage = 0;
-                SetStatus(channel, ChannelStatus.Stopped, "Finished: the source file was read to its end");
+                SetStopped(channel, "Finished: the source file was read to its end");
                 log.Information($"Channel '{channel.Name}' finished: FFmpeg read the source file to its end.");
                 return;
             }
@@ -420,6 +418,12 @@ public sealed class TranscodeManager(
     {
         log.Warning($"Channel '{channel.Name}' stopped with an error: {message}");
         SetStatus(channel, ChannelStatus.Error, message);
+    }
+
+    private void SetStopped(TranscodeChannel channel, string message)
+    {
+        channel.Fps = 0; channel.CurrentBitrateKbps = 0; channel.EncodingSpeed = 0; channel.CpuUsage = 0; channel.GpuUsage = 0;
+        SetStatus(channel, ChannelStatus.Stopped, message);
     }
 
     private void SetStatus(TranscodeChannel channel, ChannelStatus status, string message)
