@@ -77,7 +77,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   var allowed=TransportCodecConstraints.AudioFor(c.OutputType,c.InputType);
   var coerced=TransportCodecConstraints.Coerce(c.Audio.Codec,allowed);
   if(coerced==c.Audio.Codec)return c.Audio;
-  var fallback=new AudioOptions{
+  return new AudioOptions{
    Enabled=c.Audio.Enabled,
    Codec=coerced,
    SampleRate=coerced==AudioCodec.Opus?
@@ -87,7 +87,6 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
    Channels=coerced==AudioCodec.Opus? Math.Clamp(c.Audio.Channels,1,2):
     c.Audio.Channels
   };
-  return fallback;
  }
 
  private static VideoOptions EffectiveVideo(TranscodeChannel c)
@@ -120,11 +119,11 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   var type=InputTypeResolver.Resolve(c.InputType,c.SourceUrl);
   if(type==InputType.Rtsp)sb.Append("-rtsp_transport tcp -timeout 10000000 ");
   if(type==InputType.Ndi){
-   sb.Append("-f libndi_newtek -i ").Append(Q(c.SourceUrl)).Append(' ');
+   sb.Append("-f libndi_newtek -i ").Append(Quote(c.SourceUrl)).Append(' ');
    return;
   }
   if(type==InputType.Webcam){
-   sb.Append("-f dshow -i video=").Append(Q(c.SourceUrl)).Append(' ');
+   sb.Append("-f dshow -i video=").Append(Quote(c.SourceUrl)).Append(' ');
    return;
   }
   if(type==InputType.ScreenCapture){
@@ -167,11 +166,11 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   var file=!managedPacing&&type==InputType.LocalFile;
   var fileUdpPacing=file&&(IsUdpOutput(c)||c.OutputType is OutputType.Srt or OutputType.Rist);
   if(fileUdpPacing)sb.Append("-readrate 1 ");
-  file=!managedPacing&&type==InputType.Http&&
+  var httpPacing=!managedPacing&&type==InputType.Http&&
    c.OutputType is OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist;
-  if(file&&CalculateOutputMuxrateKbps(c)>0)sb.Append("-readrate 1 ");
+  if(httpPacing&&CalculateOutputMuxrateKbps(c)>0)sb.Append("-readrate 1 ");
   if(type==InputType.WebRtc)sb.Append("-rtsp_transport tcp -timeout 10000000 ");
-  sb.Append("-i ").Append(Q(src)).Append(' ');
+  sb.Append("-i ").Append(Quote(src)).Append(' ');
  }
 
  private static void AppendVideo(StringBuilder sb,VideoOptions v,HardwareAcceleration hardware,bool lowLatency)
@@ -274,7 +273,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   }
   var destination=outputOverride??(c.OutputType==OutputType.Hls?HlsOutputPaths.GetLocalPlaylistPath(c.DestinationUrl,null):
     c.OutputType==OutputType.WebRtc?WebRtcGatewayUrl.ToRtsp(c.DestinationUrl):NormalizeDestination(c,transportMuxrate));
-  sb.Append("-f ").Append(format).Append(' ').Append(Q(destination));
+  sb.Append("-f ").Append(format).Append(' ').Append(Quote(destination));
  }
 
  /// <summary>The effective video encoder hardware for a channel after
@@ -411,11 +410,11 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
   parameters.Remove("burst_bits");
   if(pacedRateKbps>0)
   {
-   if(!int.TryParse(parameters["pkt_size"],out int pkt2)||pkt2<188||pkt2>1316||pkt2%188!=0)
+   if(!int.TryParse(parameters["pkt_size"],out int packetSize)||packetSize<188||packetSize>1316||packetSize%188!=0)
     throw new InvalidOperationException("CBR UDP packet size must be a multiple of 188 bytes, from 188 to 1316.");
    parameters["bitrate"]=((long)pacedRateKbps*1000).ToString(
     CultureInfo.InvariantCulture);
-   parameters["burst_bits"]=Math.Max(pkt2*8L,pacedRateKbps*50L).ToString(
+   parameters["burst_bits"]=Math.Max(packetSize*8L,pacedRateKbps*50L).ToString(
     CultureInfo.InvariantCulture);
    parameters["fifo_size"]="28672";
   }
@@ -430,7 +429,7 @@ public sealed class FfmpegCommandBuilder:IFfmpegCommandBuilder
  }
 
  // Quote an argument for the FFmpeg command line.
- private static string Q(string value)
+ private static string Quote(string value)
  {
   var sb=new StringBuilder("\"");
   int slashes=0;

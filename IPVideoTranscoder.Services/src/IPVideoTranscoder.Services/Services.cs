@@ -18,7 +18,7 @@ public sealed class SettingsService:ISettingsService
  public SettingsService(string dataDirectory){Directory.CreateDirectory(dataDirectory);_path=Path.Combine(dataDirectory,"settings.json");}
  public async Task LoadAsync(CancellationToken cancellationToken=default){await _gate.WaitAsync(cancellationToken);try
  {
-  if(!File.Exists(_path)){var faultColdStart=new AppSettings{Theme="Light",ThemeRevision=RequiredThemeRevision};await PersistAsync(faultColdStart,cancellationToken);Current=faultColdStart;return;}
+  if(!File.Exists(_path)){var defaults=new AppSettings{Theme="Light",ThemeRevision=RequiredThemeRevision};await PersistAsync(defaults,cancellationToken);Current=defaults;return;}
   AppSettings loaded; using(var stream=File.OpenRead(_path)) loaded=await JsonSerializer.DeserializeAsync<AppSettings>(stream,Options,cancellationToken)??new();
   if(loaded.ThemeRevision<RequiredThemeRevision||string.IsNullOrWhiteSpace(loaded.Theme)){loaded.Theme="Light";loaded.ThemeRevision=RequiredThemeRevision;await PersistAsync(loaded,cancellationToken);}
   Current=loaded;
