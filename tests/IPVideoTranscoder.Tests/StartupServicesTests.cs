@@ -95,7 +95,7 @@ public sealed class StartupServicesTests : IDisposable
     private static bool Listening()
     {
         using var client = new TcpClient();
-        try { client.Connect("127.0.0.1", 8554); return true; }
+        try { client.Connect("127.0.0.1", WebRtcGatewayUrl.RtspPort); return true; }
         catch (SocketException) { return false; }
     }
 

@@ -692,7 +692,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
     {
         var passThrough = _videoCodec.SelectedItem is VideoCodec.PassThrough;
         var audioPassThrough = _audioCodec.SelectedItem is AudioCodec.PassThrough;
-        var ndiDestination = _outputType.SelectedItem as OutputType? == OutputType.Ndi;
+        var ndiDestination = _outputType.SelectedItem is OutputType.Ndi;
         foreach (Control control in new Control[] { _hardware, _frameSize, _frameRate,
             _videoBitrate, _quality, _gop, _preset, _profile, _deinterlace })
             control.Enabled = !passThrough;
@@ -716,7 +716,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             _audioBitrate.Enabled = !audioPassThrough;
             _channels.Enabled = !audioPassThrough;
         }
-        _constantBitrate.Enabled = passThrough && !ndiDestination && _outputType.SelectedItem as OutputType? is
+        _constantBitrate.Enabled = passThrough && !ndiDestination && _outputType.SelectedItem is
             OutputType.Udp or OutputType.Srt or OutputType.MpegTs or OutputType.Rist;
         _passThroughMuxrate.Enabled = _constantBitrate.Enabled && _constantBitrate.Checked;
         _tips.SetToolTip(_constantBitrate, "On: constant MPEG-TS padding, plus packet pacing for UDP. Video is copied without re-encoding. CBR requires sufficient source data; it cannot fill source outages. Off: no CBR padding or UDP rate limit.");

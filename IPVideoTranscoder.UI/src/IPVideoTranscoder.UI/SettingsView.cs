@@ -261,7 +261,7 @@ internal sealed class SettingsView : UserControl
             _startWithWindows.Checked = _windowsStartup.IsEnabled;
             _autoStart.Checked = s.AutoStartChannels;
             _reconnect.Checked = s.AutoReconnect;
-            _delay.Value = Math.Clamp(s.ReconnectDelaySeconds, (int)_delay.Minimum, (int)_delay.Maximum);
+            _delay.Value = Math.Clamp(s.ReconnectDelaySeconds, _delay.Minimum, _delay.Maximum);
             _theme.SelectedItem = s.Theme;
             RefreshGpuList(keepSelection: false, preferredName: s.PreferredGpuName);
             if (_encoder.Items.Cast<object>().Contains(s.DefaultEncoder)) _encoder.SelectedItem = s.DefaultEncoder;
@@ -327,8 +327,7 @@ internal sealed class SettingsView : UserControl
             return;
         }
 
-        var lines = _adapters.Select(adapter => adapter.SummaryLine);
-        _gpuDetails.Text = string.Join(Environment.NewLine, lines);
+        _gpuDetails.Text = string.Join(Environment.NewLine, _adapters.Select(adapter => adapter.SummaryLine));
 
         var target = SelectedAdapter() ?? _adapters[0];
         _driverLink.Text = target.DriverDownloadLabel;
