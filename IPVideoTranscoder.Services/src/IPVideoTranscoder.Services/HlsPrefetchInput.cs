@@ -456,13 +456,13 @@ public sealed class HlsPrefetchInput : IAsyncDisposable
         ];
         if (lines.Any(line => unsupported.Any(tag => line.StartsWith(tag, StringComparison.Ordinal))))
             throw new HlsPrefetchUnsupportedException("encrypted, mapped, byte-range, low-latency, VOD or complex HLS playlist");
-        static long Long(string value)
+        static long ParseSequence(string value)
         {
             if (!long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out long result) || result < 0)
                 throw new HlsPrefetchUnsupportedException("invalid HLS sequence number");
             return result;
         }
-        static double Number(string value)
+        static double ParseDuration(string value)
         {
             if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 throw new HlsPrefetchUnsupportedException("invalid HLS duration");
@@ -477,10 +477,10 @@ public sealed class HlsPrefetchInput : IAsyncDisposable
         var segments = new List<Segment>();
         foreach (string line in lines)
         {
-            if (line.StartsWith("#EXT-X-MEDIA-SEQUENCE:")) mediaSequence = Long(line[22..]);
-            else if (line.StartsWith("#EXT-X-DISCONTINUITY-SEQUENCE:")) discontinuitySequence = Long(line[30..]);
-            else if (line.StartsWith("#EXT-X-TARGETDURATION:")) target = Number(line[22..]);
-            else if (line.StartsWith("#EXTINF:")) nextDuration = Number(line[8..].Split(',')[0]);
+            if (line.StartsWith("#EXT-X-MEDIA-SEQUENCE:")) mediaSequence = ParseSequence(line[22..]);
+            else if (line.StartsWith("#EXT-X-DISCONTINUITY-SEQUENCE:")) discontinuitySequence = ParseSequence(line[30..]);
+            else if (line.StartsWith("#EXT-X-TARGETDURATION:")) target = ParseDuration(line[22..]);
+            else if (line.StartsWith("#EXTINF:")) nextDuration = ParseDuration(line[8..].Split(',')[0]);
             else if (line == "#EXT-X-DISCONTINUITY") nextDiscontinuity = true;
             else if (line.StartsWith("#EXT-X-PROGRAM-DATE-TIME:")) nextProgramDateTime = line;
             else if (!line.StartsWith('#'))
