@@ -65,6 +65,42 @@ public sealed class UiTests : IDisposable
         Assert.StartsWith("Enter a valid UDP destination", message);
     }
 
+    [Fact]
+    public void TheEditorKeepsASampleRateAndChannelCountOutsideItsLists()
+    {
+        using var form = new Form();
+        var editor = new ChannelConfigurationPanel();
+        form.Controls.Add(editor);
+        form.Show();
+        editor.LoadChannel(Channel("Standard"));
+        var odd = Channel("Odd");
+        odd.Audio.SampleRate = 22_050;
+        odd.Audio.Channels = 4;
+        editor.LoadChannel(odd);
+        Assert.True(editor.TryCreateConfiguration(out var configuration, out _));
+        Assert.Equal((22_050, 4), (configuration!.Audio.SampleRate, configuration.Audio.Channels));
+    }
+
+    [Fact]
+    public void SavingTheDarkThemeKeepsWhiteTextOnAccentButtonsAndRecoloursBorders()
+    {
+        using var form = MainWindow(_folder, out _, out _);
+        using var dialogs = new DialogAnswerer(form, "OK");
+        Shown(form);
+        try
+        {
+            Find<Button>(form, "Settings").PerformClick();
+            All(form).OfType<ComboBox>().First(combo => combo.Items.Contains("Dark")).SelectedItem = "Dark";
+            var save = All(form).OfType<Button>().First(button => button.Text.EndsWith("Save settings"));
+            save.PerformClick();
+            Pump(() => All(form).OfType<Label>().Any(label => label.Text == "Settings saved successfully"));
+            Assert.Equal((System.Drawing.Color.White.ToArgb(), Theme.Accent, Theme.Accent), (save.ForeColor.ToArgb(), save.BackColor, save.FlatAppearance.BorderColor));
+            Assert.Equal(Theme.Border, Find<Button>(form, "Channels").FlatAppearance.BorderColor);
+            Assert.Equal((System.Drawing.Color.White.ToArgb(), Theme.Accent), (Find<Button>(form, "Add").ForeColor.ToArgb(), Find<Button>(form, "Add").BackColor));
+        }
+        finally { Theme.SetMode("Light"); }
+    }
+
     private static TranscodeChannel Channel(string name) =>
         new() { Name = name, SourceUrl = "rtsp://cam/" + name, OutputType = OutputType.Rtmp, DestinationUrl = "rtmp://server/live/" + name };
 

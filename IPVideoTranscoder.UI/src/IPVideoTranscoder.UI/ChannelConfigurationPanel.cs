@@ -192,7 +192,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
                 channel.Video.Codec, CurrentVideoCodecOptions());
             SelectHardwareAcceleration(channel.Video.HardwareAcceleration);
             _frameSize.SelectedItem = $"{channel.Video.Width} × {channel.Video.Height}";
-            if (_frameSize.SelectedIndex < 0)
+            if (!Equals(_frameSize.SelectedItem, $"{channel.Video.Width} × {channel.Video.Height}"))
             {
                 var custom = $"{channel.Video.Width} × {channel.Video.Height}";
                 _frameSize.Items.Add(custom);
@@ -204,7 +204,7 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             _gop.Value = Clamp(channel.Video.Gop, _gop);
             _deinterlace.Checked = channel.Video.Deinterlace;
             _preset.SelectedItem = channel.Video.Preset;
-            if (_preset.SelectedIndex < 0)
+            if (!Equals(_preset.SelectedItem, channel.Video.Preset))
             {
                 _preset.Items.Add(channel.Video.Preset);
                 _preset.SelectedItem = channel.Video.Preset;
@@ -219,8 +219,12 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
             _audioCodec.SelectedItem = TransportCodecConstraints.Coerce(
                 channel.Audio.Codec, CurrentAudioCodecOptions());
             _sampleRate.SelectedItem = channel.Audio.SampleRate.ToString();
+            if (!Equals(_sampleRate.SelectedItem, channel.Audio.SampleRate.ToString()))
+                _sampleRate.SelectedIndex = _sampleRate.Items.Add(channel.Audio.SampleRate.ToString());
             _audioBitrate.Value = Clamp(channel.Audio.BitrateKbps, _audioBitrate);
             _channels.SelectedItem = channel.Audio.Channels.ToString();
+            if (!Equals(_channels.SelectedItem, channel.Audio.Channels.ToString()))
+                _channels.SelectedIndex = _channels.Items.Add(channel.Audio.Channels.ToString());
             _autoStart.Checked = channel.AutoStart;
             _autoReconnect.Checked = channel.AutoReconnect;
             _reconnectDelay.Value = Clamp(channel.ReconnectDelaySeconds, _reconnectDelay);

@@ -64,6 +64,7 @@ internal sealed class MainForm : Form
         _pages["Log"] = BuildLogPage();
         _tray.Icon = Icon ?? SystemIcons.Application;
         _tray.Click += (_, _) => RestoreFromTray();
+        _content.Controls.AddRange([.. _pages.Values]);
         Controls.Add(_content);
         Controls.Add(BuildNavigation());
         ShowPage("Channels");
@@ -96,8 +97,7 @@ internal sealed class MainForm : Form
 
     private void ShowPage(string name)
     {
-        _content.Controls.Clear();
-        _content.Controls.Add(_pages[name]);
+        foreach (var page in _pages.Values) page.Visible = page == _pages[name];
     }
 
     private Control BuildChannelsPage()

@@ -6,6 +6,7 @@ internal static class Theme
     private sealed record Palette(Color Background, Color Panel, Color Panel2, Color Input, Color Text, Color Muted, Color Accent, Color Border, Color Danger, Color Success)
     {
         public Color[] All => [Background, Panel, Panel2, Input, Text, Muted, Accent, Border, Danger, Success];
+        public Color[] Foreground => [Text, Muted, Accent, Danger, Success];
     }
 
     private static readonly Palette Light = new(Color.FromArgb(243, 245, 249), Color.White, Color.FromArgb(236, 239, 245), Color.FromArgb(250, 251, 253),
@@ -36,11 +37,15 @@ internal static class Theme
         var old = _current;
         SetMode(name);
         if (old == _current) return;
-        var map = old.All.Zip(_current.All, (from, to) => (from, to)).GroupBy(pair => pair.from.ToArgb()).ToDictionary(group => group.Key, group => group.First().to);
+        Dictionary<int, Color> Map(Func<Palette, Color[]> colours) => colours(old).Zip(colours(_current), (from, to) => (from, to)).GroupBy(pair => pair.from.ToArgb()).ToDictionary(group => group.Key, group => group.First().to);
+        var map = Map(palette => palette.All);
+        var foreMap = Map(palette => palette.Foreground);
         void Recolour(Control control)
         {
             if (map.TryGetValue(control.BackColor.ToArgb(), out var back)) control.BackColor = back;
-            if (map.TryGetValue(control.ForeColor.ToArgb(), out var fore)) control.ForeColor = fore;
+            if (foreMap.TryGetValue(control.ForeColor.ToArgb(), out var fore)) control.ForeColor = fore;
+            if (control is Button button && map.TryGetValue(button.FlatAppearance.BorderColor.ToArgb(), out var border))
+                button.FlatAppearance.BorderColor = border;
             foreach (Control child in control.Controls) Recolour(child);
         }
         Recolour(form);
