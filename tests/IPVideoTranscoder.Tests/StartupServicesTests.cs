@@ -92,6 +92,21 @@ public sealed class StartupServicesTests : IDisposable
         Assert.Single(log.Lines, line => line.StartsWith("Information: Started the MediaMTX"));
     }
 
+    [Fact]
+    public async Task AGatewayThatDiedIsStartedAgainAndItsOldProcessReleased()
+    {
+        await using var gateway = new MediaMtxGatewayService(new TestLog());
+        using var path = new PathOverride(Path.Combine(RepositoryRoot(), "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        await gateway.EnsureAvailableAsync("http://127.0.0.1:8889/cam/whep");
+        var first = (System.Diagnostics.Process)typeof(MediaMtxGatewayService)
+            .GetField("_process", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(gateway)!;
+        first.Kill();
+        first.WaitForExit();
+        await gateway.EnsureAvailableAsync("http://127.0.0.1:8889/cam/whep");
+        Assert.True(Listening());
+        Assert.Throws<InvalidOperationException>(() => first.Id);
+    }
+
     private static bool Listening()
     {
         using var client = new TcpClient();

@@ -55,8 +55,10 @@ public sealed class HardwareDetectionService : IHardwareDetectionService
     {
         using var searcher = new ManagementObjectSearcher("SELECT Name, AdapterCompatibility, DriverVersion, DriverDate, PNPDeviceID FROM Win32_VideoController");
         var adapters = new List<DisplayAdapter>();
-        foreach (ManagementBaseObject item in searcher.Get())
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject item in results)
         {
+            using var _ = item;
             string Read(string property) => item[property]?.ToString()?.Trim() ?? "";
             var date = Read("DriverDate");
             if (date.Length > 0) date = ManagementDateTimeConverter.ToDateTime(date).ToString("yyyy-MM-dd");

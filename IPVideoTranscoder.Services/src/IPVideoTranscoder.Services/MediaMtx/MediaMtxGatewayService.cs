@@ -27,7 +27,7 @@ public sealed class MediaMtxGatewayService(IAppLog log) : IMediaMtxGatewayServic
                 .Select(directory => Path.Combine(directory.Trim().Trim('"'), name))
                 .FirstOrDefault(File.Exists)
                 ?? throw new InvalidOperationException($"The WebRTC gateway is not running and {name} was not found beside the application or on PATH. Install MediaMTX or start it yourself.");
-            if (_process is { HasExited: false }) _process.Kill();
+            await StopProcessAsync();
             _process = Process.Start(new ProcessStartInfo(executable)
             {
                 UseShellExecute = false,
