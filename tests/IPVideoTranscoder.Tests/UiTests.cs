@@ -194,8 +194,7 @@ public sealed class UiTests : IDisposable
         using (var splash = new SplashForm(Preflight(_folder)))
         {
             splash.Show();
-            Pump(() => Find<Button>(splash, "Close").Visible);
-            Assert.Contains(All(splash).OfType<Label>(), label => label.Text.StartsWith("Failed:"));
+            Pump(() => Find<Button>(splash, "Close").Visible && All(splash).OfType<Label>().Any(label => label.Text.StartsWith("Failed:")));
             var close = Find<Button>(splash, "Close");
             Assert.True(close.Top >= All(splash).OfType<TableLayoutPanel>().Single().Bottom && close.Bottom <= splash.ClientSize.Height);
             close.PerformClick();
