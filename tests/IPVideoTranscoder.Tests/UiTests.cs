@@ -131,6 +131,19 @@ public sealed class UiTests : IDisposable
     }
 
     [Fact]
+    public void SelectingAnotherUneditedChannelAsksNothing()
+    {
+        using var form = MainWindow(_folder, out var repository, out _);
+        foreach (var name in new[] { "North", "South" }) repository.UpsertAsync(Channel(name)).GetAwaiter().GetResult();
+        using var dialogs = new DialogAnswerer(form, "No");
+        Shown(form, "North", "South");
+        Pump(() => dialogs.Seen.Any(text => text.StartsWith("Activate IP Video Transcoder Pro")));
+        All(form).OfType<ListView>().First().Items[1].Selected = true;
+        Pump(() => All(form).OfType<TextBox>().Any(box => box.Text == "South"));
+        Assert.DoesNotContain(dialogs.Seen, text => text.StartsWith("Unsaved changes"));
+    }
+
+    [Fact]
     public void ARestoreReplacesTheListAndABadFileShowsItsMessage()
     {
         var backupSource = new SqliteChannelRepository(Path.Combine(_folder, "other"));

@@ -141,12 +141,14 @@ internal sealed partial class ChannelConfigurationPanel : UserControl
     {
         var selected = _hardware.SelectedItem is HardwareAcceleration selectedItem
             ? selectedItem : HardwareAcceleration.Auto;
+        var dirty = IsDirty;
         var values = options.Count == 0
             ? new[] { HardwareAcceleration.Auto, HardwareAcceleration.None }
             : options.ToArray();
         _hardware.DataSource = null;
         _hardware.DataSource = values;
         SelectHardwareAcceleration(selected);
+        if (Equals(_hardware.SelectedItem, selected)) SetDirty(dirty);
     }
 
     private void SelectHardwareAcceleration(HardwareAcceleration requested)
