@@ -144,6 +144,23 @@ public sealed class TranscodeManagerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task StoppingWhileTheHlsPlaylistIsStillAwaitedEndsStopped()
+    {
+        var stalled = new TcpListener(IPAddress.Loopback, 0);
+        stalled.Start();
+        try
+        {
+            var channel = Channel($"http://127.0.0.1:{((IPEndPoint)stalled.LocalEndpoint).Port}/live.m3u8", OutputType.Udp, "udp://127.0.0.1:9");
+            channel.InputType = InputType.Hls;
+            await _manager.StartAsync(channel);
+            using var accepted = await stalled.AcceptTcpClientAsync();
+            await _manager.StopAsync(channel.Id);
+            Assert.Equal((ChannelStatus.Stopped, "Stopped"), (channel.Status, channel.StatusMessage));
+        }
+        finally { stalled.Stop(); }
+    }
+
+    [Fact]
     public async Task WithoutFfmpegTheChannelShowsTheLocatorsText()
     {
         await _settings.SaveAsync(new AppSettings { FfmpegPath = Path.Combine(_folder, "no-ffmpeg") });

@@ -120,6 +120,7 @@ public sealed class TranscodeManager(
                 Fail(channel, ex.Message);
                 return;
             }
+            catch (OperationCanceledException) when (session.Stop.IsCancellationRequested) { return; }
             if (session.Stop.IsCancellationRequested) return;
             if (session.RestartRequested)
             {
