@@ -56,7 +56,7 @@ public sealed class ChannelDeliveryTests : IAsyncLifetime
     public async Task AnHlsSourceRunsThroughThePrefetchBuffer()
     {
         Ffmpeg("-t 30 -f hls -hls_time 2 -hls_list_size 0 -hls_segment_filename seg%d.ts source.m3u8");
-        using var source = new HlsSourceServer { Segments = n => File.ReadAllBytes(Path.Combine(_folder, $"seg{n % 15}.ts")) };
+        using var source = new HlsSourceServer { Playlist = HlsTests.LivePlaylist(0, 4), Segments = n => File.ReadAllBytes(Path.Combine(_folder, $"seg{n % 15}.ts")) };
         var clock = Stopwatch.StartNew();
         using var timer = new Timer(_ => source.Playlist = HlsTests.LivePlaylist((long)clock.Elapsed.TotalSeconds / 2, 4), null, 0, 500);
         var (receiver, port) = Receiver();
